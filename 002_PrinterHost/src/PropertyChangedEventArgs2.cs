@@ -1,0 +1,23 @@
+using System.ComponentModel;
+using System;
+
+namespace PrinterHost
+{
+    /// <summary>
+    /// Event data for a change of a property value.
+    /// </summary>
+    [Serializable()]
+    public class PropertyChangedEventArgs2 : PropertyChangedEventArgs
+    {
+        public readonly object NewValue;
+        public readonly object OldValue;
+        public readonly ChangeType ChangeType;
+        public PropertyChangedEventArgs2(string propertyName, ChangeType type, object oldValue, object newValue)
+            : base(propertyName)
+        {
+            ChangeType = type;
+            OldValue = oldValue;
+            NewValue = newValue;
+        }
+    }
+}

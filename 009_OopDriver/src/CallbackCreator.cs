@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using PrinterHost;
+using System.Diagnostics;
+using GARMETEC.Service.Api;
+
+namespace OopDriver
+{
+	public class CallbackCreator : MarshalByRefObject, PrinterHost.IDriverResultHandler
+	{
+	    public delegate void DriverResultHandler(DriverResult result);
+        private static CallbackCreator _instance = new CallbackCreator();
+	    private static Dictionary<Guid, OutstandingOperation> _outstandingCallbacks = new Dictionary<Guid, OutstandingOperation>();
+
+		public class Callback
+		{
+		    public readonly Object StateObject;
+		    public readonly IDriverResultHandler Handler;
+
+            public Callback(Object stateObject, IDriverResultHandler handler)
+		    {
+		        StateObject = stateObject;
+		        Handler = handler;
+		    }
+		}
+
+	    private class OutstandingOperation
+	    {
+            public readonly DriverResultHandler Handler;
+            public readonly IOperationCompletion Compl;
+            public readonly Process Process;
+
+	        public OutstandingOperation(DriverResultHandler handler, IOperationCompletion compl, Process process)
+	        {
+	            Handler = handler;
+	            Compl = compl;
+	            Process = process;
+	        }
+	    }
+
+
+
+	    
+
+        public static Callback RegisterHandler(Process p, DriverResultHandler handler, IOperationCompletion compl)
+	    {
+	        if (p == null)
+	        {
+	            throw new ArgumentNullException("p", "Process cannot be null");
+	        }
+	        
+            Guid id = Guid.NewGuid();
+
+	        OutstandingOperation opType = new OutstandingOperation(handler, compl, p);
+	        lock (_outstandingCallbacks)
+	        {
+	            _outstandingCallbacks.Add(id, opType);
+	        }
+
+	        Callback c = new Callback(id, _instance);
+
+	        return c;
+	    }
+
+        public static void OnProcessTerminated(Process p)
+        {
+            List<Guid> toRemove = new List<Guid>();
+            lock(_outstandingCallbacks)
+            {
+                foreach(KeyValuePair<Guid, OutstandingOperation> kvp in _outstandingCallbacks)
+                {
+                    if (kvp.Value.Process.Id == p.Id)
+                    {
+                        toRemove.Add(kvp.Key);
+                    }
+                }
+
+                foreach(Guid id in toRemove)
+                {
+                    _outstandingCallbacks.Remove(id);
+                }
+            }
+        }
+
+		public override object InitializeLifetimeService()
+		{
+			return null;
+		}
+
+		public void Complete(DriverResult result, Object state)
+		{
+			Guid id = (Guid)state;
+
+		    OutstandingOperation opType;
+            lock (_outstandingCallbacks)
+		    {
+                if (!_outstandingCallbacks.TryGetValue(id, out opType))
+		        {
+		            // event must have timed out, so simply ignore the callback
+                    return;
+		        }
+                _outstandingCallbacks.Remove(id);
+		    }
+
+		    opType.Handler(result);
+
+            CmdStatus status = (result.Status == Result.OK) ? CmdStatus.OK() : CmdStatus.Failed();
+
+            opType.Compl.SignalComplete(status, result.CmdResultObject);
+		}
+
+        public void Progress(int percentage, string message, Object state)
+        {
+            Guid id = (Guid)state;
+            OutstandingOperation opType;
+
+            lock (_outstandingCallbacks)
+            {
+                if (!_outstandingCallbacks.TryGetValue(id, out opType))
+                {
+                    // event must have timed out, so simply ignore the callback
+                    return;
+                }
+            }
+
+            opType.Compl.SignalProgress(percentage, message);
+        }
+    }
+}

@@ -1,0 +1,18 @@
+namespace GARMETEC.Service.Api
+{
+	//-------------------------------------------------------------------------
+	public interface IEvent
+	{
+	}
+
+	//-------------------------------------------------------------------------
+	public interface ISubscriber
+	{
+		void EventFired(IEvent evt);
+	}
+
+	//-------------------------------------------------------------------------
+	public interface IBatchSubscriber
+	{
+	}
+}

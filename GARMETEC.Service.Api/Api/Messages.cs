@@ -1,0 +1,18 @@
+namespace GARMETEC.Service.Api
+{
+	//-------------------------------------------------------------------------
+	public enum CmdMsgType
+	{
+		Information,
+		Warning,
+		Error
+	}
+
+	//-------------------------------------------------------------------------
+	public interface ICmdMsg
+	{
+		CmdMsgType Type { get; }
+
+		string Message { get; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace GARMETEC.Service.Api.Devices
+{
+	//-------------------------------------------------------------------------
+	public interface INode : IPlugIn
+	{
+	}
+}

@@ -99,7 +99,7 @@ namespace Tests
 
 			IDictionary empty = null;
 			DictionaryPersistence.SetXml(DictionaryPersistence.GetXml(new ListDictionary()), ref empty);
-			Assert.Equal(0, empty.Count);
+			Assert.Empty(empty);
 		}
 
 		class LayoutForm : Form

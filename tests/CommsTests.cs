@@ -38,6 +38,12 @@ namespace Tests
 			public readonly List<string> Sent = new List<string>();
 			public bool Fail;
 			public bool IsOpen { get { return true; } }
+			public string URI { get { return "Test:1"; } }
+			public IConnection Root { get { return this; } }
+			public void Open() { }
+			public void Close() { }
+			public event EventHandler Opened { add { } remove { } }
+			public event EventHandler Removed { add { } remove { } }
 			public event EventHandler<BytesReceivedEventArgs> Bytes;
 			public void Send(byte[] data)
 			{

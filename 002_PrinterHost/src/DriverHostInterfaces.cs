@@ -24,9 +24,6 @@ namespace PrinterHost {
 	void Complete(DriverResult result, object state);
 	void Progress(int percentage, string message, object state);
     }
-    public interface IDriverEnum {
-	DeviceDriverInfo[] GetSupportedDevices(KeyAndValue[] systemProperties, string uri);
-    }
 
     [Serializable]
     public enum Result : int { OK = 0, Fail = 1 }

@@ -27,6 +27,10 @@ namespace PrinterHost
         AddedOrModified = 1,
         Deleted = 2,
         BeginUpdate = 3,
-        Publish = 4
+        Publish = 4,
+        Add = AddedOrModified,
+        Remove = Deleted,
+        BeginPropertyBagUpdate = BeginUpdate,
+        EndPropertyBagUpdate = Publish
     }
 }

@@ -2,7 +2,6 @@ using System.Reflection;
 using GARMETEC.Service.Api;
 using GARMETEC.Service.Api.Data;
 using GARMETEC.Service.Api.Devices;
-using GARMETEC.Service.Api.Utilities.ConnectivityClient;
 
 namespace GARMETEC.Service.Control.MachineGroupSelectManager
 {

@@ -19,7 +19,7 @@ namespace GARMETEC.Service.Devices
     /// </summary>
     internal class GroupManager :
         BasicManager<IGroup>,
-        IGroupManager
+        IGroupManager, IPublisher, IConfigurable, IXmlSerializerTypeProvider, ISystemServiceController, ISystemService, IDisposable
     {
         const string SETTINGS_PROPERTY = "Groups";      
         static GroupManager _instance = null;

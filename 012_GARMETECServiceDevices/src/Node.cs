@@ -67,7 +67,7 @@ namespace GARMETEC.Service.Devices
     // called after the node has been restored via Persistence or created by the user.
     public void Init()
     {
-      m_DeviceDriver = DeviceDriverManager.CreateDriver(URI);
+      m_DeviceDriver = DeviceDriverManager.CreateDriver(base.URI);
       IConfigurable driverConfigurable = Driver as IConfigurable;
       if (driverConfigurable != null)
       {
@@ -248,7 +248,7 @@ namespace GARMETEC.Service.Devices
       {
         nodeConnectionUri = Driver.Connection.URI;
       }
-      return new NodeInfo(Name, ID, URI, nodeConnectionUri, Configuration);
+      return new NodeInfo(Name, ID, base.URI, nodeConnectionUri, Configuration);
     }
 
     internal bool InternalPoll()
@@ -619,7 +619,7 @@ namespace GARMETEC.Service.Devices
     {
       get
       {
-        TypeIdToken tok = TypeIdParser.ParseToken(URI);
+        TypeIdToken tok = TypeIdParser.ParseToken(base.URI);
         return Path.Combine(NGWSettingsDriversPath, tok.FactoryId);
       }
     }

@@ -659,7 +659,7 @@ namespace GARMETEC.Service.Devices
 				{
 					// queue nodes that actually need to be initialized to do so
 					// asynchronously prior to returning from this call
-					if (node.State != State.Normal)
+					if (node.State != State.OK)
 						nodes.Add(node);
 
 					count++;

@@ -2,6 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using GARMETEC.GenUtils.StateMachine;
@@ -86,6 +89,34 @@ namespace Tests
 			Assert.Equal(Cursors.SizeNWSE, resize.GetCursor(_view, from));
 			_view.Gesture(from, to);
 			Assert.Equal(new[] { screenFrom, screenTo }, resize.Points);
+		}
+
+		[Fact]
+		public void ExampleToolsCreateResizeAndSelectBoxes()
+		{
+			Assembly example = Assembly.LoadFrom(Path.Combine(Run.BinFolder, "EditingTools.exe"));
+			Func<string, object> create = name => Activator.CreateInstance(example.GetType("EditingTools." + name));
+			var document = (IEditableDocument)create("BoxDocument");
+			_view.Document = document;
+			Func<int, int, Point> snapped = (x, y) => _view.Grid.Snap(ViewUnitConverter.ClientToHimetric(_view, new Point(x, y)));
+
+			_view.Tool = (ITool)create("BoxCreateTool");
+			_view.Gesture(new Point(60, 40), new Point(10, 10));
+			object box = Assert.Single(document.Objects.Cast<object>());
+			Point topLeft = snapped(10, 10), bottomRight = snapped(60, 40);
+			Assert.Equal(Rectangle.FromLTRB(topLeft.X, topLeft.Y, bottomRight.X, bottomRight.Y), document.GetBounds(box));
+
+			var resize = (IHandlePointTool)create("BoxResizeTool");
+			resize.Configure((IHandlePoints)box, 0, ResizePoints.S | ResizePoints.E);
+			_view.Tool = resize;
+			_view.Gesture(new Point(200, 100), new Point(240, 120));
+			Size delta = ViewUnitConverter.DeltaToHimetric(_view, new Size(40, 20));
+			bottomRight = _view.Grid.Snap(bottomRight + delta);
+			Assert.Equal(Rectangle.FromLTRB(topLeft.X, topLeft.Y, bottomRight.X, bottomRight.Y), document.GetBounds(box));
+
+			_view.Tool = (ITool)create("BoxRegionTool");
+			_view.Gesture(new Point(398, 298), new Point(2, 2));
+			Assert.Equal(new[] { box }, Selected());
 		}
 
 		[Fact]

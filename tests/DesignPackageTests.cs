@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using GARMETEC.GenUtils.StateMachine;
 using GARMETEC.NGW.DocViewFramework;
 using GARMETEC.NGW.StockObjects.Tools;
+using ImageDesignPackage;
 using Xunit;
 
 namespace Tests
@@ -18,7 +19,7 @@ namespace Tests
 	public class DesignPackageTests : IDisposable
 	{
 		readonly Form _form = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(0, 0), ClientSize = new Size(400, 300) };
-		readonly TestView _view = new TestView { Dock = DockStyle.Fill };
+		readonly EditableView _view = new EditableView { Dock = DockStyle.Fill };
 		readonly Boxes _boxes = new Boxes();
 		readonly Box _a, _b;
 
@@ -45,13 +46,10 @@ namespace Tests
 			int completed = 0;
 			tool.Completed += delegate { completed++; };
 			_view.Tool = tool;
-			Point start = _view.Centre(_a);
+			Point start = Mouse.Centre(_view, _a.Bounds);
 			Rectangle before = _a.Bounds;
 
-			_view.Press(start);
-			Thread.Sleep(250);
-			_view.Drag(start + new Size(40, 20));
-			_view.Release(start + new Size(40, 20));
+			Mouse.Move(_view, start, start + new Size(40, 20));
 
 			Size delta = ViewUnitConverter.DeltaToHimetric(_view, new Size(40, 20));
 			Assert.Equal(_view.Grid.Snap(before.Location + delta), _a.Bounds.Location);
@@ -59,11 +57,56 @@ namespace Tests
 			Assert.Equal(1, completed);
 
 			// The tool was armed again: a drag on empty space selects what the band covers.
-			_view.Press(new Point(2, 2));
-			_view.Drag(new Point(398, 298));
-			_view.Release(new Point(398, 298));
+			Mouse.Gesture(_view, new Point(2, 2), new Point(398, 298));
 			Assert.Equal(2, _view.SelectionList.Count);
 			Assert.Equal(2, completed);
+		}
+
+		[Fact]
+		public void NetiraShowsTheImageMovesItsFieldsAndKeepsItsLayout()
+		{
+			string image = Path.Combine(Run.BinFolder, "Images", "sample.xml");
+			Rectangle layout = new Rectangle(30, 40, 500, 350), restored = Rectangle.Empty;
+			Point moved = Point.Empty, expected = Point.Empty;
+			string[] fields = null;
+
+			RunNetira(image, (form, view) =>
+			{
+				var document = (IEditableDocument)view.Document;
+				fields = document.Objects.Cast<object>().Select(f => f.ToString()).ToArray();
+				object field = document.Objects.Cast<object>().First();
+				Point start = Mouse.Centre(view, document.GetBounds(field));
+				expected = view.Grid.Snap(document.GetBounds(field).Location + ViewUnitConverter.DeltaToHimetric(view, new Size(40, 20)));
+				Mouse.Move(view, start, start + new Size(40, 20));
+				moved = document.GetBounds(field).Location;
+				form.Bounds = layout;
+			});
+			RunNetira(image, (form, view) => restored = form.Bounds);
+
+			Assert.Equal(new[] { "Product", "Best before", "Batch", "Logo" }, fields);
+			Assert.Equal(expected, moved);
+			Assert.Equal(layout, restored);
+		}
+
+		/// <summary>Starts Netira as its Main does, acts on its window once shown, then closes it.</summary>
+		static void RunNetira(string image, Action<Form, EditableView> act)
+		{
+			Exception error = null;
+			using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
+			{
+				timer.Tick += delegate
+				{
+					timer.Stop();
+					Form form = Application.OpenForms.Cast<Form>().Single(f => f.Name == "MainForm");
+					try { act(form, form.Controls.OfType<EditableView>().Single()); }
+					catch (Exception e) { error = e; }
+					form.Close();
+				};
+				timer.Start();
+				new MainApp().Run(new[] { image });
+			}
+			if (error != null)
+				throw new Exception("Netira", error);
 		}
 
 		[Fact]
@@ -74,20 +117,20 @@ namespace Tests
 
 			var region = new SelectRegionTool();
 			region.Register(_view);
-			_view.Gesture(from, to);
+			Mouse.Gesture(_view, from, to);
 			region.Unregister(_view);
 			Assert.Equal(new Rectangle(screenFrom, new Size(51, 31)), region.DragArea);
 
 			var create = new RecordingCreateTool { Shape = new DragRect() };
 			_view.Tool = create;
-			_view.Gesture(from, to);
+			Mouse.Gesture(_view, from, to);
 			Assert.Equal(new[] { screenFrom, screenTo }, create.Points);
 
 			var resize = new RecordingResizeTool();
 			resize.Configure(_a, 0, ResizePoints.S | ResizePoints.E);
 			_view.Tool = resize;
 			Assert.Equal(Cursors.SizeNWSE, resize.GetCursor(_view, from));
-			_view.Gesture(from, to);
+			Mouse.Gesture(_view, from, to);
 			Assert.Equal(new[] { screenFrom, screenTo }, resize.Points);
 		}
 
@@ -101,7 +144,7 @@ namespace Tests
 			Func<int, int, Point> snapped = (x, y) => _view.Grid.Snap(ViewUnitConverter.ClientToHimetric(_view, new Point(x, y)));
 
 			_view.Tool = (ITool)create("BoxCreateTool");
-			_view.Gesture(new Point(60, 40), new Point(10, 10));
+			Mouse.Gesture(_view, new Point(60, 40), new Point(10, 10));
 			object box = Assert.Single(document.Objects.Cast<object>());
 			Point topLeft = snapped(10, 10), bottomRight = snapped(60, 40);
 			Assert.Equal(Rectangle.FromLTRB(topLeft.X, topLeft.Y, bottomRight.X, bottomRight.Y), document.GetBounds(box));
@@ -109,13 +152,13 @@ namespace Tests
 			var resize = (IHandlePointTool)create("BoxResizeTool");
 			resize.Configure((IHandlePoints)box, 0, ResizePoints.S | ResizePoints.E);
 			_view.Tool = resize;
-			_view.Gesture(new Point(200, 100), new Point(240, 120));
+			Mouse.Gesture(_view, new Point(200, 100), new Point(240, 120));
 			Size delta = ViewUnitConverter.DeltaToHimetric(_view, new Size(40, 20));
 			bottomRight = _view.Grid.Snap(bottomRight + delta);
 			Assert.Equal(Rectangle.FromLTRB(topLeft.X, topLeft.Y, bottomRight.X, bottomRight.Y), document.GetBounds(box));
 
 			_view.Tool = (ITool)create("BoxRegionTool");
-			_view.Gesture(new Point(398, 298), new Point(2, 2));
+			Mouse.Gesture(_view, new Point(398, 298), new Point(2, 2));
 			Assert.Equal(new[] { box }, Selected());
 		}
 
@@ -123,7 +166,7 @@ namespace Tests
 		public void ShiftAddsOrRemovesAndCtrlToggles()
 		{
 			var fsm = new SelectOrMoveToolFSM(_view);
-			Point a = _view.Centre(_a), b = _view.Centre(_b), empty = new Point(2, 2);
+			Point a = Mouse.Centre(_view, _a.Bounds), b = Mouse.Centre(_view, _b.Bounds), empty = new Point(2, 2);
 
 			Assert.Equal(SelectResult.SELECTORMOVEFIELDS, fsm.HitTest(a, Keys.None));
 			fsm.HitTest(b, Keys.Shift);
@@ -146,8 +189,8 @@ namespace Tests
 		public void MoveSnapsTheReferenceAndKeepsTheLayout()
 		{
 			var fsm = new SelectOrMoveToolFSM(_view);
-			fsm.HitTest(_view.Centre(_a), Keys.None);
-			fsm.HitTest(_view.Centre(_b), Keys.Shift);
+			fsm.HitTest(Mouse.Centre(_view, _a.Bounds), Keys.None);
+			fsm.HitTest(Mouse.Centre(_view, _b.Bounds), Keys.Shift);
 			Point a = _a.Bounds.Location, b = _b.Bounds.Location;
 
 			fsm.MoveSelection(new Size(30, 7));
@@ -163,21 +206,21 @@ namespace Tests
 		{
 			var tool = new SelectOrMoveTool();
 			_view.Tool = tool;
-			Point start = _view.Centre(_a);
+			Point start = Mouse.Centre(_view, _a.Bounds);
 			Rectangle before = _a.Bounds;
-			_view.Press(start);
+			Mouse.Press(_view, start);
 			Thread.Sleep(250);
-			_view.Drag(start + new Size(40, 20));
+			Mouse.Drag(_view, start + new Size(40, 20));
 			Escape(tool);
-			_view.Release(start + new Size(40, 20));
+			Mouse.Release(_view, start + new Size(40, 20));
 			Assert.Equal(before, _a.Bounds);
 
 			var create = new RecordingCreateTool { Shape = new DragRect() };
 			_view.Tool = create;
-			_view.Press(new Point(10, 10));
-			_view.Drag(new Point(60, 40));
+			Mouse.Press(_view, new Point(10, 10));
+			Mouse.Drag(_view, new Point(60, 40));
 			Escape(create);
-			_view.Release(new Point(60, 40));
+			Mouse.Release(_view, new Point(60, 40));
 			Assert.Null(create.Points);
 		}
 
@@ -250,30 +293,40 @@ namespace Tests
 		}
 	}
 
-	/// <summary>An editable view whose mouse events a test raises, the pointer put where each event is.</summary>
-	class TestView : EditableView
+	/// <summary>Raises a control's mouse events, the pointer put where each event is.</summary>
+	static class Mouse
 	{
-		public Point Centre(Box box)
+		public static void Press(Control c, Point pt) { Raise(c, "OnMouseDown", pt); }
+		public static void Drag(Control c, Point pt) { Raise(c, "OnMouseMove", pt); }
+		public static void Release(Control c, Point pt) { Raise(c, "OnMouseUp", pt); }
+
+		public static void Gesture(Control c, Point from, Point to)
 		{
-			Rectangle r = ViewUnitConverter.HimetricToClient(this, box.Bounds);
+			Press(c, from);
+			Drag(c, to);
+			Release(c, to);
+		}
+
+		/// <summary>Presses, waits past the tools' 200 ms before a move starts, drags and releases.</summary>
+		public static void Move(Control c, Point from, Point to)
+		{
+			Press(c, from);
+			Thread.Sleep(250);
+			Drag(c, to);
+			Release(c, to);
+		}
+
+		public static Point Centre(IEditableView view, Rectangle himetric)
+		{
+			Rectangle r = ViewUnitConverter.HimetricToClient(view, himetric);
 			return new Point(r.X + r.Width / 2, r.Y + r.Height / 2);
 		}
 
-		public void Press(Point pt) { Raise(pt, OnMouseDown); }
-		public void Drag(Point pt) { Raise(pt, OnMouseMove); }
-		public void Release(Point pt) { Raise(pt, OnMouseUp); }
-
-		public void Gesture(Point from, Point to)
+		static void Raise(Control c, string handler, Point pt)
 		{
-			Press(from);
-			Drag(to);
-			Release(to);
-		}
-
-		void Raise(Point pt, Action<MouseEventArgs> handler)
-		{
-			Cursor.Position = PointToScreen(pt);
-			handler(new MouseEventArgs(MouseButtons.Left, 1, pt.X, pt.Y, 0));
+			Cursor.Position = c.PointToScreen(pt);
+			typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
+				.Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, pt.X, pt.Y, 0) });
 		}
 	}
 

@@ -49,7 +49,8 @@ namespace PrinterHost
 
             // Passing -1 for both sizes asks Windows to remove as many pages as it can from the
             // working set.
-            SetProcessWorkingSetSize(p.Handle, new IntPtr(-1), new IntPtr(-1));
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) // kernel32 is Windows only
+                SetProcessWorkingSetSize(p.Handle, new IntPtr(-1), new IntPtr(-1));
         }
     }
 }

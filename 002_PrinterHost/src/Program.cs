@@ -122,6 +122,16 @@ namespace PrinterHost
             properties["name"] = "ipc";
             properties["portName"] = portName;
 
+            // Mono has neither WindowsIdentity.User nor the constructor that takes a security
+            // descriptor.
+            if (Type.GetType("Mono.Runtime") != null)
+                return new IpcChannel(properties, clientProvider, serverProvider);
+            return CreateChannel(properties, clientProvider, serverProvider);
+        }
+
+        private static IpcChannel CreateChannel(Hashtable properties, IClientChannelSinkProvider clientProvider,
+            IServerChannelSinkProvider serverProvider)
+        {
             // Only the account this process runs under may connect to the pipe.
             SecurityIdentifier currentUser = WindowsIdentity.GetCurrent().User;
             DiscretionaryAcl dacl = new DiscretionaryAcl(false, false, 1);

@@ -52,7 +52,7 @@ namespace OopDriver
 		{
 			using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
 			{
-				return identity.User.Translate(typeof(NTAccount)).Value;
+				return identity.Name;
 			}
 		}
     }

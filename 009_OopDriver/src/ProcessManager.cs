@@ -106,11 +106,16 @@ namespace OopDriver
 								AccessControlType.Allow));
             using (EventWaitHandle eh = new EventWaitHandle(false, EventResetMode.ManualReset, id.ToString(),out created, ews))
             {
-                String parms = String.Format("{0} {1} {2}", Process.GetCurrentProcess().Id, id, id);
+                // Mono shares no named event between processes: there the host gets none, and its
+                // first line of output says that it listens.
+                bool mono = Type.GetType("Mono.Runtime") != null;
+                String parms = String.Format(mono ? "{0} {1}" : "{0} {1} {2}", Process.GetCurrentProcess().Id, id, id);
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = Path.Combine(ExecutingAssemblyDirectory,"PrinterHost.exe");
                 psi.Arguments = parms;
                 psi.ErrorDialog = false;
+                psi.UseShellExecute = !mono;
+                psi.RedirectStandardOutput = mono;
                 psi.WorkingDirectory = ExecutingAssemblyDirectory;
                 Process p = Process.Start(psi);
                 _process = p;
@@ -122,7 +127,7 @@ namespace OopDriver
                     process_Exited(_process, EventArgs.Empty);
                 }
                 
-                bool signalled = eh.WaitOne(PROCESS_START_TIMEOUT);
+                bool signalled = mono ? p.StandardOutput.ReadLineAsync().Wait(PROCESS_START_TIMEOUT) : eh.WaitOne(PROCESS_START_TIMEOUT);
                 if (!signalled)
                 {
                     _log.Error("Timeout starting PrinterHost process");

@@ -48,6 +48,7 @@ namespace ServiceHost
 			_container.AddService(typeof(ICoreConnectivityManagement), _services);
 			_container.AddService(typeof(ITypeProvider), TypeProvider.Instance);
 			_services.Add("SystemProperties", _properties);
+			_services.Add("Resource Repository Manager", new ResourceRepositories());
 		}
 
 		public IServiceContainer Container

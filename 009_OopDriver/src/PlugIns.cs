@@ -1,0 +1,4 @@
+using GARMETEC.PlugIns.Attributes;
+using OopDriver;
+
+[assembly: PlugIn("OopDriverFactory", typeof(OopDriverFactory))]

@@ -100,6 +100,13 @@ namespace ServiceHost
 				if (configurable != null)
 					ConfigurationStore.Save(service.Name, configurable);
 			}
+			// the service program ends here: the services let go of their devices and connections
+			foreach (ISystemService service in _services.Services)
+			{
+				IDisposable disposable = service as IDisposable;
+				if (disposable != null)
+					disposable.Dispose();
+			}
 		}
 
 		/// <summary>Runs one console command line; what it prints goes to output.</summary>
@@ -125,7 +132,10 @@ namespace ServiceHost
 					}
 					catch (TargetInvocationException e)
 					{
-						output.WriteLine("error: " + e.InnerException.Message);
+						if (e.InnerException is IndexOutOfRangeException)
+							output.WriteLine("usage: {0} {1}", command.Name, command.Usage);
+						else
+							output.WriteLine("error: " + e.InnerException.Message);
 					}
 					return;
 				}

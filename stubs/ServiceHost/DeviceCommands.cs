@@ -79,7 +79,7 @@ namespace ServiceHost
 				_out.WriteLine(verb.Name);
 		}
 
-		[Command("verb", "NAME VERB [ARG...]   runs a verb: SelectJob JOB, SelectMultipleJobs JOB..., SetConfig KEY=VALUE..., GetConfig, Poll")]
+		[Command("verb", "NAME VERB [ARG...]   runs a verb: SelectJob JOB[=IMAGEFILE], SelectMultipleJobs JOB[=IMAGEFILE]..., SetConfig KEY=VALUE..., GetConfig, Poll")]
 		void RunVerb(string[] args)
 		{
 			IVerb verb = Device(args[0]).Verbs.Get(args[1]);
@@ -157,9 +157,12 @@ namespace ServiceHost
 			}
 		}
 
-		static IMachineSpecificJob Job(string name)
+		/// <summary>JOB or JOB=IMAGEFILE: a job and its image (the file's XML; without one, an image without fields).</summary>
+		static IMachineSpecificJob Job(string value)
 		{
-			return new MachineSpecificJob(new JobInstance { Name = name });
+			string[] job = value.Split(new[] { '=' }, 2);
+			string image = job.Length > 1 ? File.ReadAllText(job[1]) : "<Image Version=\"1\"><Fields /></Image>";
+			return new MachineSpecificJob(new JobInstance { Name = job[0], Image = image });
 		}
 
 		void WriteDictionary(IDictionary values)

@@ -49,6 +49,8 @@ namespace ServiceHost
 			_container.AddService(typeof(ITypeProvider), TypeProvider.Instance);
 			_services.Add("SystemProperties", _properties);
 			_services.Add("Resource Repository Manager", new ResourceRepositories());
+			// what services and drivers report goes to the console, as to the service program's log
+			_events.Subscribe(e => Console.WriteLine("{0}: {1}", ((ErrorOrWarningEvent)e).Message.Type, ((ErrorOrWarningEvent)e).Message.Message), typeof(ErrorOrWarningEvent));
 		}
 
 		public IServiceContainer Container

@@ -3,12 +3,15 @@
 // (PrinterSimulator.cs) through folder 004's Processor and CLIPacketReader. Its verbs: Init and Poll
 // (the status and current job into the node's properties "Status" and "CurrentJob"), SelectJob and
 // SelectMultipleJobs (the jobs by name; the printer then reports them as its current job).
+// Run out of process (PrinterHost), where the node's connection is not handed on, the driver opens
+// its own: the connection URI in its configuration entry "Connection".
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Threading;
 using GARMETEC.NGW.Driver.Utilities.Comms;
+using GARMETEC.PlugIns;
 using GARMETEC.PlugIns.Attributes;
 using GARMETEC.Service.Api;
 using GARMETEC.Service.Api.Data;
@@ -50,6 +53,8 @@ namespace StandInPrinter
 		internal readonly Processor Processor = new Processor(null, new CLIPacketReader(new ReplyFactory()));
 		readonly string _model;
 		internal IPropertyBagUpdate Properties;
+		INodeCallback _callback;
+		IConnection _own;
 
 		public StandInPrinterDriver(string model)
 		{
@@ -59,6 +64,7 @@ namespace StandInPrinter
 		public void Init(IPropertyBagUpdate propertyBag, INodeCallback callback)
 		{
 			Properties = propertyBag;
+			_callback = callback;
 			Properties.BeginUpdate();
 			Properties["Model"] = _model;
 			Properties["Status"] = "Unknown";
@@ -85,6 +91,22 @@ namespace StandInPrinter
 		public void Dispose()
 		{
 			Processor.Connection = null;
+			if (_own != null)
+				((IDisposable)_own).Dispose();
+		}
+
+		/// <summary>Without a connection from the node, opens the one the configuration names.</summary>
+		internal void Connect(int timeoutMillis)
+		{
+			string uri = Processor.Connection == null ? (string)((IPlugInConfig)_callback.GetService(typeof(IPlugInConfig))).GetProperty("Connection", null) : null;
+			if (uri == null)
+				return;
+			_own = TypeProvider.CreateInstance<IConnection>(TypeIdParser.ParseToken(uri).FactoryId, uri);
+			ManualResetEvent opened = new ManualResetEvent(false);
+			_own.Opened += delegate { opened.Set(); };
+			_own.Open();
+			opened.WaitOne(timeoutMillis);
+			Processor.Connection = _own;
 		}
 
 		internal void SetProperties(params string[] namesAndValues)
@@ -137,6 +159,7 @@ namespace StandInPrinter
 		{
 			try
 			{
+				Driver.Connect(TIMEOUT_MILLIS);
 				Run();
 			}
 			catch (Exception e)

@@ -230,7 +230,7 @@ namespace GARMETEC.Service.Devices
 						{
 							Node node = (Node) n;
 							if(SupportsPollVerb(node) == true 
-								&& node.Enabled == true)
+								&& node.Enabled == true && node.Commands != null)
 							{
 								CommandTargetsOnQueue q = GetCommandTargetsForQueue(node.Commands, commandTargetQueueTable);
 								q.Add(new PollTarget(node));

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using GARMETEC.GenUtils.StateMachine;
 using GARMETEC.NGW.DocViewFramework;
+using GARMETEC.NGW.Imagedatamodel;
 using GARMETEC.NGW.StockObjects.Tools;
 using ImageDesignPackage;
 using Xunit;
@@ -225,6 +226,28 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ImageXmlResolvesLogoPathsAndKeepsWhatTheModelDoesNotKnow()
+		{
+			IImage image = IdmSerializer.ReadXml(null, "<Image Version=\"1\" DefaultLocation=\"Logos\"><Fields>"
+				+ "<Field Name=\"Batch\" X=\"100\" Y=\"200\" Width=\"300\" Height=\"400\" Font=\"Arial\" />"
+				+ "<LogoField Name=\"Logo\" FileName=\"a.bmp\" /></Fields><Prompts /></Image>");
+			IField batch = image.Fields.First();
+			var logo = (ILogoField)image.Fields.Last();
+			Assert.Equal(new Rectangle(100, 200, 300, 400), batch.Bounds);
+			Assert.Equal(Path.Combine("Logos", "a.bmp"), logo.FilePath);
+
+			batch.Bounds = new Rectangle(150, 250, 300, 400);
+			logo.FileName = "/tmp/copy/a.bmp";
+			((IImageLoadContext)image).DefaultLocation = string.Empty;
+			IImage read = IdmSerializer.ReadXml(null, IdmSerializer.WriteXML(image));
+
+			Assert.Equal(new Rectangle(150, 250, 300, 400), read.Fields.First().Bounds);
+			Assert.Equal("/tmp/copy/a.bmp", ((ILogoField)read.Fields.Last()).FilePath);
+			Assert.Contains("Font=\"Arial\"", IdmSerializer.WriteXML(read));
+			Assert.Contains("<Prompts />", IdmSerializer.WriteXML(read));
+		}
+
+		[Fact]
 		public void NestedMachineEndsItsOwnerAndEachEndsOnce()
 		{
 			var events = new List<string>();
@@ -291,74 +314,74 @@ namespace Tests
 			protected override DragShape CreateShape() { return new DragResize(new DragRect(), new Rectangle(20, 20, 50, 40), Flags); }
 			protected override void OnResizeComplete(Point start, Point end) { Points = new[] { start, end }; }
 		}
-	}
 
-	/// <summary>Raises a control's mouse events, the pointer put where each event is.</summary>
-	static class Mouse
-	{
-		public static void Press(Control c, Point pt) { Raise(c, "OnMouseDown", pt); }
-		public static void Drag(Control c, Point pt) { Raise(c, "OnMouseMove", pt); }
-		public static void Release(Control c, Point pt) { Raise(c, "OnMouseUp", pt); }
-
-		public static void Gesture(Control c, Point from, Point to)
+		/// <summary>Raises a control's mouse events, the pointer put where each event is.</summary>
+		static class Mouse
 		{
-			Press(c, from);
-			Drag(c, to);
-			Release(c, to);
+			public static void Press(Control c, Point pt) { Raise(c, "OnMouseDown", pt); }
+			public static void Drag(Control c, Point pt) { Raise(c, "OnMouseMove", pt); }
+			public static void Release(Control c, Point pt) { Raise(c, "OnMouseUp", pt); }
+
+			public static void Gesture(Control c, Point from, Point to)
+			{
+				Press(c, from);
+				Drag(c, to);
+				Release(c, to);
+			}
+
+			/// <summary>Presses, waits past the tools' 200 ms before a move starts, drags and releases.</summary>
+			public static void Move(Control c, Point from, Point to)
+			{
+				Press(c, from);
+				Thread.Sleep(250);
+				Drag(c, to);
+				Release(c, to);
+			}
+
+			public static Point Centre(IEditableView view, Rectangle himetric)
+			{
+				Rectangle r = ViewUnitConverter.HimetricToClient(view, himetric);
+				return new Point(r.X + r.Width / 2, r.Y + r.Height / 2);
+			}
+
+			static void Raise(Control c, string handler, Point pt)
+			{
+				Cursor.Position = c.PointToScreen(pt);
+				typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
+					.Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, pt.X, pt.Y, 0) });
+			}
 		}
 
-		/// <summary>Presses, waits past the tools' 200 ms before a move starts, drags and releases.</summary>
-		public static void Move(Control c, Point from, Point to)
+		class Box : IHandlePoints
 		{
-			Press(c, from);
-			Thread.Sleep(250);
-			Drag(c, to);
-			Release(c, to);
+			public Rectangle Bounds;
 		}
 
-		public static Point Centre(IEditableView view, Rectangle himetric)
+		/// <summary>A document of boxes, 2000 x 1000 HIMETRIC each.</summary>
+		class Boxes : IEditableDocument
 		{
-			Rectangle r = ViewUnitConverter.HimetricToClient(view, himetric);
-			return new Point(r.X + r.Width / 2, r.Y + r.Height / 2);
-		}
+			readonly List<Box> _items = new List<Box>();
 
-		static void Raise(Control c, string handler, Point pt)
-		{
-			Cursor.Position = c.PointToScreen(pt);
-			typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
-				.Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, pt.X, pt.Y, 0) });
-		}
-	}
+			public event EventHandler Changed;
 
-	class Box : IHandlePoints
-	{
-		public Rectangle Bounds;
-	}
+			public Box Add(int x, int y)
+			{
+				var box = new Box { Bounds = new Rectangle(x, y, 2000, 1000) };
+				_items.Add(box);
+				return box;
+			}
 
-	/// <summary>A document of boxes, 2000 x 1000 HIMETRIC each.</summary>
-	class Boxes : IEditableDocument
-	{
-		readonly List<Box> _items = new List<Box>();
+			public IEnumerable Objects { get { return _items; } }
 
-		public event EventHandler Changed;
+			public Rectangle GetBounds(object obj) { return ((Box)obj).Bounds; }
 
-		public Box Add(int x, int y)
-		{
-			var box = new Box { Bounds = new Rectangle(x, y, 2000, 1000) };
-			_items.Add(box);
-			return box;
-		}
-
-		public IEnumerable Objects { get { return _items; } }
-
-		public Rectangle GetBounds(object obj) { return ((Box)obj).Bounds; }
-
-		public void MoveSelection(SelectionList selection, Grid grid, Size delta)
-		{
-			foreach (ISelection s in selection)
-				((Box)s.Object).Bounds.Offset(delta.Width, delta.Height);
-			if (Changed != null)
-				Changed(this, EventArgs.Empty);
+			public void MoveSelection(SelectionList selection, Grid grid, Size delta)
+			{
+				foreach (ISelection s in selection)
+					((Box)s.Object).Bounds.Offset(delta.Width, delta.Height);
+				if (Changed != null)
+					Changed(this, EventArgs.Empty);
+			}
 		}
 	}
 }

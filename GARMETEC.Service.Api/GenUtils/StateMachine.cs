@@ -13,15 +13,6 @@ namespace GARMETEC.GenUtils.StateMachine
 	public interface IContext
 	{
 		/// <summary>
-		/// Gets or sets the state that receives the machine's input; null once the machine has ended.
-		/// </summary>
-		StateBase CurrentState
-		{
-			get;
-			set;
-		}
-
-		/// <summary>
 		/// Makes the state current and enters it.
 		/// </summary>
 		void ChangeState( StateBase state );
@@ -30,11 +21,6 @@ namespace GARMETEC.GenUtils.StateMachine
 		/// Ends this machine.
 		/// </summary>
 		void Terminate();
-
-		/// <summary>
-		/// Raised once, after the machine has ended.
-		/// </summary>
-		event TerminationHandler Completed;
 	}
 
 	/// <summary>

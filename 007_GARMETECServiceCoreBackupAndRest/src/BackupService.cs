@@ -183,7 +183,7 @@ namespace GARMETEC.Service.Core.BackupAndRestore
 
         private void ExecutePutCommand(Stream ns, string[] command)
         {
-            if (command.Length < 2)
+            if (command.Length < 4)
             {
                 WriteLine(ns, "ERROR: missing args - 'length'");
                 return;

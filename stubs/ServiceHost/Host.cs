@@ -48,6 +48,7 @@ namespace ServiceHost
 			_container.AddService(typeof(ICoreConnectivityManagement), _services);
 			_container.AddService(typeof(ITypeProvider), TypeProvider.Instance);
 			_services.Add("SystemProperties", _properties);
+			AddDataServices();
 		}
 
 		public IServiceContainer Container
@@ -86,11 +87,13 @@ namespace ServiceHost
 					ConfigurationStore.Load(service.Name, configurable);
 			}
 			_services.Start();
+			OpenConnectivity();
 		}
 
 		/// <summary>Stops the services in reverse order and saves their configuration.</summary>
 		public void Stop()
 		{
+			CloseConnectivity();
 			_services.Stop();
 			FlushEvents();
 			ConfigurationStore.Save("SystemProperties", _properties);

@@ -46,7 +46,7 @@ namespace ServiceHost
 
 	class SignIn : ICoreLogOn, ITokenLookup
 	{
-		public const string DEFAULT_USERS =
+		const string DEFAULT_USERS =
 			"# One user a line, fields separated by tabs: name, password, rights (right=None|Read|Write, * for every right).\n" +
 			"Administrator\t\t*=Write\n" +
 			"Operator\toperator\tNodeActions=Read,SystemsMaintenance=Read\n";

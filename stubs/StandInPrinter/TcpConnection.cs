@@ -23,6 +23,7 @@ namespace StandInPrinter
 		readonly ManualResetEvent _closed = new ManualResetEvent(true);
 		Thread _thread;
 		TcpClient _client;
+		bool _connected;
 
 		public TcpConnection(string uri)
 		{
@@ -47,7 +48,7 @@ namespace StandInPrinter
 
 		public bool IsOpen
 		{
-			get { lock (this) return _client != null; }
+			get { lock (this) return _connected; }
 		}
 
 		public event EventHandler<BytesReceivedEventArgs> Bytes;
@@ -77,7 +78,7 @@ namespace StandInPrinter
 				_thread = null;
 				_closed.Set();
 				if (_client != null)
-					_client.Close();
+					_client.Close(); // also ends a connect in progress
 			}
 			if (thread != null && thread != Thread.CurrentThread)
 				thread.Join();
@@ -87,7 +88,7 @@ namespace StandInPrinter
 		{
 			TcpClient client;
 			lock (this)
-				client = _client;
+				client = _connected ? _client : null;
 			if (client == null)
 				throw new InvalidOperationException("The connection " + _uri + " is not open.");
 			client.GetStream().Write(data, 0, data.Length);
@@ -106,11 +107,17 @@ namespace StandInPrinter
 			while (!_closed.WaitOne(0))
 			{
 				TcpClient client = new TcpClient();
+				lock (this)
+				{
+					if (_closed.WaitOne(0))
+						return;
+					_client = client;
+				}
 				try
 				{
 					client.Connect(_host, _port);
 				}
-				catch (SocketException)
+				catch (Exception)
 				{
 					client.Close();
 					_closed.WaitOne(RETRY_MILLIS);
@@ -123,14 +130,14 @@ namespace StandInPrinter
 						client.Close();
 						return;
 					}
-					_client = client;
+					_connected = true;
 				}
 				EventHandler opened = Opened;
 				if (opened != null)
 					opened(this, EventArgs.Empty);
 				Read(client);
 				lock (this)
-					_client = null;
+					_connected = false;
 				client.Close();
 			}
 		}

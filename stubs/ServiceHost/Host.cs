@@ -48,6 +48,7 @@ namespace ServiceHost
 			_container.AddService(typeof(ICoreConnectivityManagement), _services);
 			_container.AddService(typeof(ITypeProvider), TypeProvider.Instance);
 			_services.Add("SystemProperties", _properties);
+			AddDataServices();
 			_services.Add("Resource Repository Manager", new ResourceRepositories());
 			// what services and drivers report goes to the console, as to the service program's log
 			_events.Subscribe(e => Console.WriteLine("{0}: {1}", ((ErrorOrWarningEvent)e).Message.Type, ((ErrorOrWarningEvent)e).Message.Message), typeof(ErrorOrWarningEvent));
@@ -89,11 +90,13 @@ namespace ServiceHost
 					ConfigurationStore.Load(service.Name, configurable);
 			}
 			_services.Start();
+			OpenConnectivity();
 		}
 
 		/// <summary>Stops the services in reverse order and saves their configuration.</summary>
 		public void Stop()
 		{
+			CloseConnectivity();
 			_services.Stop();
 			FlushEvents();
 			ConfigurationStore.Save("SystemProperties", _properties);

@@ -50,6 +50,7 @@ namespace ServiceHost
 			_services.Add("SystemProperties", _properties);
 			AddDataServices();
 			_services.Add("Resource Repository Manager", new ResourceRepositories());
+			AddJobServices();
 			// what services and drivers report goes to the console, as to the service program's log
 			_events.Subscribe(e => Console.WriteLine("{0}: {1}", ((ErrorOrWarningEvent)e).Message.Type, ((ErrorOrWarningEvent)e).Message.Message), typeof(ErrorOrWarningEvent));
 		}

@@ -3,9 +3,14 @@
 //   STATUS        -> "OK <status>"        (status: Ready unless set otherwise)
 //   JOB           -> "OK <current job>"   (empty when none is selected)
 //   SELECT <job>  -> "OK <job>"           (the job becomes the current job; several jobs: a|b)
+//   REQUEST <job> [user] -> "OK ..."      (the operator asks for a job, as the console's `request` does)
+//   TRIGGER       -> "OK [<job> [user]]"  (the job asked for since the last TRIGGER, if any)
+//   PROMPT <name>=<value> -> "OK <value>" (a prompt, answered with its current value)
+//   RESULT <results>      -> "OK"         (the per-device results of a group selection)
 //   anything else -> "ERR <reason>"
 // Started as `StandInPrinter.exe <port> [address]` (address defaults to loopback); its console takes
-// `status <text>` (what STATUS reports from then on) and `quit`; without a console it serves until killed.
+// `status <text>` (what STATUS reports from then on),
+// `request <job> [user]` and `quit`; without a console it serves until killed.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +27,8 @@ namespace StandInPrinter
 		readonly List<TcpClient> _clients = new List<TcpClient>();
 		string _status = "Ready";
 		string _currentJob = string.Empty;
+		string _request = string.Empty;
+		string _selectionResult = string.Empty;
 
 		public PrinterSimulator(IPAddress address, int port)
 		{
@@ -45,6 +52,19 @@ namespace StandInPrinter
 		public string CurrentJob
 		{
 			get { lock (this) return _currentJob; }
+		}
+
+		/// <summary>The per-device results of the last group selection reported to the printer.</summary>
+		public string SelectionResult
+		{
+			get { lock (this) return _selectionResult; }
+		}
+
+		/// <summary>The operator asks for a job (and names a user); the driver sees it on its next poll.</summary>
+		public void RequestJob(string jobAndUser)
+		{
+			lock (this)
+				_request = jobAndUser.Trim();
 		}
 
 		/// <summary>Each command received, as text, for the console.</summary>
@@ -128,6 +148,22 @@ namespace StandInPrinter
 					lock (this)
 						_currentJob = argument;
 					return "OK " + argument;
+				case "REQUEST":
+					RequestJob(argument);
+					return "OK " + argument;
+				case "TRIGGER":
+					lock (this)
+					{
+						string request = _request;
+						_request = string.Empty;
+						return "OK " + request;
+					}
+				case "PROMPT":
+					return "OK " + argument.Substring(argument.IndexOf('=') + 1);
+				case "RESULT":
+					lock (this)
+						_selectionResult = argument;
+					return "OK";
 				default:
 					return "ERR Unknown command " + words[0];
 			}
@@ -145,12 +181,14 @@ namespace StandInPrinter
 			using (PrinterSimulator printer = new PrinterSimulator(address, port))
 			{
 				printer.CommandReceived += delegate(string command) { Console.WriteLine("< " + command); };
-				Console.WriteLine("Printer simulator listening on {0}:{1}; type status <text> or quit.", address, printer.Port);
+				Console.WriteLine("Printer simulator listening on {0}:{1}; type status <text>, request <job> [user] or quit.", address, printer.Port);
 				string line;
 				while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
 				{
 					if (line.StartsWith("status "))
 						printer.Status = line.Substring(7).Trim();
+					if (line.StartsWith("request "))
+						printer.RequestJob(line.Substring(8));
 					Console.WriteLine("status {0}, job {1}", printer.Status, printer.CurrentJob);
 				}
 				if (line == null)

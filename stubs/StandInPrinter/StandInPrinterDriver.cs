@@ -48,7 +48,7 @@ namespace StandInPrinter
 		}
 	}
 
-	public class StandInPrinterDriver : IDeviceDriver, IVerbFactory, IDisposable
+	public partial class StandInPrinterDriver : IDeviceDriver, IVerbFactory, IDisposable
 	{
 		internal readonly Processor Processor = new Processor(null, new CLIPacketReader(new ReplyFactory()));
 		readonly string _model;
@@ -84,7 +84,9 @@ namespace StandInPrinter
 				new Verb("Init", () => new StatusCommand(this, "Init")),
 				new Verb("Poll", () => new StatusCommand(this, "Poll")),
 				new Verb("SelectJob", () => new SelectJobCommand(this)),
-				new Verb("SelectMultipleJobs", () => new SelectMultipleJobsCommand(this))
+				new Verb("SelectMultipleJobs", () => new SelectMultipleJobsCommand(this)),
+				new Verb("RequestUserInput", () => new RequestUserInputCommand(this)),
+				new Verb("GroupSelectionResult", () => new GroupSelectionResultCommand(this))
 			};
 		}
 
@@ -236,7 +238,7 @@ namespace StandInPrinter
 			Request("STATUS", status => Request("JOB", job =>
 			{
 				Driver.SetProperties("Status", status, "CurrentJob", job);
-				Finish(CmdStatus.OK());
+				Request("TRIGGER", request => { Driver.RequestJob(request); Finish(CmdStatus.OK()); });
 			}));
 		}
 

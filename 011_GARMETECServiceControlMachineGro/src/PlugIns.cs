@@ -1,0 +1,4 @@
+using GARMETEC.PlugIns.Attributes;
+using GARMETEC.Service.Control.MachineGroupSelectManager;
+
+[assembly: PlugIn("MachineGroupSelectManager", typeof(MachineGroupSelectManager))]

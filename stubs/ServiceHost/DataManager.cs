@@ -13,7 +13,7 @@ using GARMETEC.Service.Api.Data;
 
 namespace ServiceHost
 {
-	class DataManager : IDataManager
+	class DataManager : SavedList<DataSource>, IDataManager
 	{
 		public const string PRODUCTION_TABLE = "ProductionTableRemoteDataSource";
 
@@ -28,43 +28,30 @@ namespace ServiceHost
 			"<Row ID='L1'><Value Item='Printer'>Line 1 printer</Value><Value Item='Speed'>120</Value></Row></DataSource>" +
 			"</DataSources>";
 
-		readonly List<DataSource> _sources = new List<DataSource>();
-		string _file;
+		public DataManager()
+			: base("DataSources.xml", SAMPLE)
+		{
+		}
 
 		public IEnumerable Instances
 		{
-			get { return Sources; }
+			get { return Items; }
 		}
 
 		/// <summary>The source of that name, or null.</summary>
 		public IRemoteDataSource Lookup(string name)
 		{
-			return Sources.Find(delegate(DataSource source) { return source.Name == name; });
+			return Items.Find(delegate(DataSource source) { return source.Name == name; });
 		}
 
-		List<DataSource> Sources
+		protected override DataSource Read(XElement element)
 		{
-			get
-			{
-				lock (this)
-				{
-					if (_file == null)
-					{
-						_file = Path.Combine(ConfigurationStore.Folder, "DataSources.xml");
-						XElement root = File.Exists(_file) ? XElement.Load(_file) : XElement.Parse(SAMPLE);
-						foreach (XElement source in root.Elements("DataSource"))
-							_sources.Add(new DataSource(this, source));
-					}
-					return new List<DataSource>(_sources);
-				}
-			}
+			return new DataSource(this, element);
 		}
 
-		/// <summary>Writes every source to the file; the sources call it after each change.</summary>
-		internal void Save()
+		protected override XElement Write(DataSource source)
 		{
-			lock (this)
-				new XElement("DataSources", _sources.Select(s => s.ToXml())).Save(_file);
+			return source.ToXml();
 		}
 	}
 

@@ -17,57 +17,40 @@ using GARMETEC.Service.Core.Utilities;
 
 namespace ServiceHost
 {
-	class LogBookManager : ISystemLogBookManager
+	class LogBookManager : SavedList<LogBook>, ISystemLogBookManager
 	{
 		const string SAMPLE = "<LogBooks><LogBook Name='System' Enabled='true'><EventId>ErrorOrWarning</EventId><EventId>SystemProperties</EventId></LogBook></LogBooks>";
 
-		readonly List<LogBook> _books = new List<LogBook>();
-		string _file;
-
 		public LogBookManager(IEventManager events)
+			: base("LogBooks.xml", SAMPLE)
 		{
 			events.Subscribe(OnEvent, typeof(IEvent));
 		}
 
 		public IEnumerable Instances
 		{
-			get { return Books; }
+			get { return Items; }
 		}
 
 		/// <summary>The book of that name, or null.</summary>
 		public ISystemLogBook LookUp(string name)
 		{
-			return Books.Find(delegate(LogBook book) { return book.Name == name; });
+			return Items.Find(delegate(LogBook book) { return book.Name == name; });
 		}
 
-		List<LogBook> Books
+		protected override LogBook Read(XElement element)
 		{
-			get
-			{
-				lock (this)
-				{
-					if (_file == null)
-					{
-						_file = Path.Combine(ConfigurationStore.Folder, "LogBooks.xml");
-						XElement root = File.Exists(_file) ? XElement.Load(_file) : XElement.Parse(SAMPLE);
-						foreach (XElement book in root.Elements("LogBook"))
-							_books.Add(new LogBook(this, book));
-					}
-					return new List<LogBook>(_books);
-				}
-			}
+			return new LogBook(this, element);
 		}
 
-		/// <summary>Writes every book to the file; the books call it after each change.</summary>
-		internal void Save()
+		protected override XElement Write(LogBook book)
 		{
-			lock (this)
-				new XElement("LogBooks", _books.Select(b => b.ToXml())).Save(_file);
+			return book.ToXml();
 		}
 
 		void OnEvent(IEvent evt)
 		{
-			foreach (LogBook book in Books)
+			foreach (LogBook book in Items)
 				if (book.Enabled && Array.IndexOf(book.EventIDs, evt.DefaultEventID) >= 0)
 					book.Add(RecordOf(evt));
 		}

@@ -33,11 +33,6 @@ namespace ServiceHost
 		{
 		}
 
-		public IEnumerable Instances
-		{
-			get { return Items; }
-		}
-
 		/// <summary>The source of that name, or null.</summary>
 		public IRemoteDataSource Lookup(string name)
 		{

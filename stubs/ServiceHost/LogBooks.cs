@@ -27,11 +27,6 @@ namespace ServiceHost
 			events.Subscribe(OnEvent, typeof(IEvent));
 		}
 
-		public IEnumerable Instances
-		{
-			get { return Items; }
-		}
-
 		/// <summary>The book of that name, or null.</summary>
 		public ISystemLogBook LookUp(string name)
 		{

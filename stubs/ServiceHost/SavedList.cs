@@ -1,5 +1,6 @@
 // Part of the service program stand-in: the items of a stand-in service kept in an XML file of the host's
 // settings folder, read on first use (from a sample when the file is missing) and written after each change.
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -23,6 +24,11 @@ namespace ServiceHost
 		protected abstract T Read(XElement element);
 
 		protected abstract XElement Write(T item);
+
+		public IEnumerable Instances
+		{
+			get { return Items; }
+		}
 
 		protected List<T> Items
 		{

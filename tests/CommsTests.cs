@@ -92,9 +92,11 @@ namespace Tests
 			reader.OnByte(Encoding.ASCII.GetBytes("OK 1\rST"));
 			reader.OnByte(Encoding.ASCII.GetBytes("ATUS\rpart"));
 			Assert.Equal(new[] { "OK 1", "STATUS" }, packets);
+			reader.OnByte(Encoding.ASCII.GetBytes("\r\rnext\r"));
+			Assert.Equal(new[] { "OK 1", "STATUS", "part", "", "next" }, packets);
 			reader.Reset();
 			reader.OnByte(Encoding.ASCII.GetBytes("ial\r"));
-			Assert.Equal("ial", packets[2]);
+			Assert.Equal("ial", packets[5]);
 		}
 
 		[Fact]
@@ -123,6 +125,10 @@ namespace Tests
 		[Fact]
 		public void OutOfBandPacketsPassOnWhileTheRequestWaits()
 		{
+			// before any request too
+			_connection.Receive("!ready\r");
+			Assert.Equal("!ready", _outOfBand[0].DebugOutput);
+			_outOfBand.Clear();
 			Send("STATUS");
 			_connection.Receive("!alarm\r");
 			Assert.Equal("!alarm", _outOfBand[0].DebugOutput);

@@ -133,6 +133,13 @@ namespace Tests
 			Assert.Equal(Cursors.SizeNWSE, resize.GetCursor(_view, from));
 			Mouse.Gesture(_view, from, to);
 			Assert.Equal(new[] { screenFrom, screenTo }, resize.Points);
+
+			// The grid keeps an inclusive area whose corners are on it as it is, fine or coarse.
+			_view.Grid.Spacing = new Size(20, 20);
+			var grid = new ShapeViewGrid(_view);
+			Point p = grid.Apply(screenFrom), q = grid.Apply(screenTo);
+			var area = new Rectangle(p, new Size(q.X - p.X + 1, q.Y - p.Y + 1));
+			Assert.Equal(area, grid.Apply(area));
 		}
 
 		[Fact]

@@ -58,7 +58,8 @@ namespace GARMETEC.Service.Core.Interfaces
 			if ( changes == null )
 				throw new ArgumentNullException( "changes" );
 
-			_changes.AddRange( changes );
+			foreach ( DataItemChangedInfo change in changes )
+				Add( change );
 		}
 
 		/// <summary>

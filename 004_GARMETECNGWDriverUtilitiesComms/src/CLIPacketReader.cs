@@ -54,7 +54,8 @@ namespace GARMETEC.NGW.Driver.Utilities.Comms
 					byte[] packetData = (byte[])_recievedBytes.GetRange(0, i).ToArray(typeof(byte));
 					// Removes the data and the delimiter, for example 3 bytes for "AB" plus CR.
 					_recievedBytes.RemoveRange(0, i + _delimiter.Length);
-					i = 0;
+					// The loop's increment brings the scan back to index 0.
+					i = -1;
 					// The buffer shrank, so the scan bound must be recomputed.
 					end = _recievedBytes.Count - _delimiter.Length;
 					// The bytes are already removed, so if the factory returns null they are lost

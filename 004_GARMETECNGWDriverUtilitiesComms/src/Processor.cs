@@ -14,7 +14,7 @@ namespace GARMETEC.NGW.Driver.Utilities.Comms
 		private IConnection _connection;
 		private IPacketReader _packetReader;
 		private IFirePacketEvents _firePacketEvents;
-		private Type[] _expectedTypes = null;
+		private Type[] _expectedTypes = new Type[0];
 		private object _context = null;
 		private bool _packetInProgress;
 		private PacketHandler _packetReceived;

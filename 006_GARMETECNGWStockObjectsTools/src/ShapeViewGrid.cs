@@ -49,9 +49,9 @@ namespace GARMETEC.NGW.StockObjects.Tools
 				return area;
 
 			Point ptInitial	= Apply( area.Location );
-			// Both corners are snapped separately, then rebuilt with the same inclusive +1 sizing
-			// used by DragShape.
-			Point ptCurrent = Apply( new Point( area.Right, area.Bottom ) );
+			// Both corners are snapped separately (the end corner is one before Right and Bottom), then
+			// rebuilt with the same inclusive +1 sizing used by DragShape.
+			Point ptCurrent = Apply( new Point( area.Right - 1, area.Bottom - 1 ) );
 
 			return new Rectangle( ptInitial, new Size( ptCurrent.X - ptInitial.X + 1, ptCurrent.Y - ptInitial.Y + 1 ) );
 		}

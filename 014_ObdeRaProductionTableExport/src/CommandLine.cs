@@ -197,8 +197,8 @@ namespace ObdeRa.ProductionTableExport
                         this._isValid = false;
                     }
 
-                    // Accepts 1 to 65534.
-                    this._isValid &= this._port > 0 && this._port < 65535;
+                    // Accepts 1 to 65535.
+                    this._isValid &= this._port > 0 && this._port <= 65535;
                     break;
                 case "MODE":
                     try

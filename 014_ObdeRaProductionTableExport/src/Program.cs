@@ -84,7 +84,14 @@ namespace ObdeRa.ProductionTableExport
                 {
                     // The whole file is sent to the service as one byte array.
                     var buffer = new byte[inputStream.Length];
-                    inputStream.Read(buffer, 0, buffer.Length);
+                    int count = 0, read;
+                    while (count < buffer.Length && (read = inputStream.Read(buffer, count, buffer.Length - count)) > 0)
+                    {
+                        count += read;
+                    }
+
+                    // A file that shrank while it was read is sent as far as it was read.
+                    Array.Resize(ref buffer, count);
 
                     var report = importProxy.Import(buffer, mode);
                     // Returns OK whatever message types the report holds; a null report throws

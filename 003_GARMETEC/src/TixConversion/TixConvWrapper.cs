@@ -52,7 +52,7 @@ namespace GARMETEC.TixConversion
 
         /******** GDI32.DLL IMPORTS ********/
 
-        [DllImport("gdi32.dll", CallingConvention = CallingConvention.Cdecl )]
+        [DllImport("gdi32.dll", CallingConvention = CallingConvention.StdCall )]
         static extern bool DeleteObject(IntPtr o);  // From WinGdi.h
 
 

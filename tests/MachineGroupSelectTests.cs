@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Threading;
@@ -8,6 +9,7 @@ using GARMETEC.Service.Api.Control;
 using GARMETEC.Service.Api.Data;
 using GARMETEC.Service.Api.Devices;
 using GARMETEC.Service.Api.Devices.Commands;
+using GARMETEC.Service.Control.MachineGroupSelectManager;
 using ServiceHost;
 using StandInPrinter;
 using Xunit;
@@ -177,6 +179,76 @@ namespace Tests
 			Assert.Equal("RESULT P2=OK, P3=Failed", Await("RESULT", () => events.Publish(request)));
 			Assert.Equal(string.Empty, _printers[0].CurrentJob);
 			Assert.Equal("J1", _printers[1].CurrentJob);
+		}
+
+		[Fact]
+		public void DeviceAsksForJob_WhoseTemplateOrSettingsCannotBeRead_NoDeviceGetsIt_TriggerGetsFailures()
+		{
+			File.WriteAllText(Path.Combine(_settings, "ServiceHost", "JobSources.xml"),
+				"<JobSources><JobSource Repository=\"Main\"><Device Name=\"P1\" /><Device Name=\"P2\" />"
+				+ "<Job ID=\"J2\" Template=\"Missing.xml\" /><Job ID=\"J3\" Template=\"J1.xml\" Settings=\"Gone.xml\" /></JobSource></JobSources>");
+			Run("group-select Line1 on");
+			Assert.Equal("RESULT P1=Failed, P2=Failed, P3=Failed", Trigger("J2"));
+			Assert.True(Reported("Job 'J2' is not available for device 'P1'."));
+			Assert.Equal("RESULT P1=Failed, P2=Failed, P3=Failed", Trigger("J3"));
+			Assert.True(Reported("Job 'J3' is not available for device 'P2'."));
+			Assert.All(_printers, p => Assert.Equal(string.Empty, p.CurrentJob));
+		}
+
+		[Fact]
+		public void GroupSelector_ADeviceWhoseDriverCannotSelectJobs_FailsAlone_TriggerGetsResults()
+		{
+			Run("add Broken StandInPrinter:Model9 Tcp:127.0.0.1:" + _printers[2].Port);
+			File.WriteAllText(Path.Combine(_settings, "ServiceHost", "JobSources.xml"),
+				"<JobSources><JobSource Repository=\"Main\"><Device Name=\"P2\" /><Device Name=\"Broken\" /><Job ID=\"J1\" Template=\"J1.xml\" /></JobSource></JobSources>");
+			INodeManager nodes = (INodeManager)_host.Services.GetService("Node Manager");
+			IGroup[] groups = { ((IGroupManager)_host.Services.GetService("Group Manager")).LookUp("Line1") };
+			GroupSelector selector = new GroupSelector("J1", nodes.LookUp("P1"), new[] { nodes.LookUp("P2"), nodes.LookUp("Broken") }, null, groups, null,
+				new MachineGroupSelectManagerContext(_host.Container, string.Empty));
+			Assert.Equal("RESULT P2=OK, Broken=Failed", Await("RESULT", selector.Perform));
+			_host.FlushEvents();
+			Assert.True(Reported("The driver of 'Node.Error' cannot select jobs."));
+			Assert.Equal("J1", _printers[1].CurrentJob);
+		}
+
+		/// <summary>An event manager that hands a command's completion over at once, on the thread that submits it.</summary>
+		class InstantEvents : IEventManager
+		{
+			EventDelegate _completed;
+			public void Subscribe(EventDelegate handler, Type eventType, IPublisher publisher) { _completed = handler; }
+			public void Unsubscribe(EventDelegate handler, Type eventType, IPublisher publisher) { }
+			public void Subscribe(EventDelegate handler, Type eventType) { }
+			public void Unsubscribe(EventDelegate handler, Type eventType) { }
+			public void Subscribe(EventDelegate handler, string eventID) { }
+			public void Unsubscribe(EventDelegate handler, string eventID) { }
+			public void Subscribe(EventDelegate handler, string eventID, IPublisher publisher) { }
+			public void Unsubscribe(EventDelegate handler, string eventID, IPublisher publisher) { }
+
+			public class Command : ICommand
+			{
+				public InstantEvents Events;
+				public object Args { get { return null; } }
+				public object Tag { get; set; }
+				public Guid SessionID { get { return Guid.Empty; } }
+				public bool Visible { get { return false; } }
+				public Guid ID { get { return Guid.Empty; } }
+				public string GetName(CultureInfo culture) { return "Instant"; }
+				public void Submit() { Events._completed(new CommandCompletedEvent(null, this, CmdStatus.OK(), null, this, false)); }
+			}
+		}
+
+		[Fact]
+		public void CombinedCommand_CommandsCompletingWithinTheirSubmit_CompleteItOnce()
+		{
+			InstantEvents events = new InstantEvents();
+			CombinedCommand combined = new CombinedCommand(events);
+			combined.Add(new InstantEvents.Command { Events = events });
+			combined.Add(new InstantEvents.Command { Events = events });
+			List<CommandCompletedEvent[]> completed = new List<CommandCompletedEvent[]>();
+			combined.Completed += completed.Add;
+			combined.Submit();
+			Assert.Single(completed);
+			Assert.All(completed[0], e => Assert.Equal(CmdResponse.OK, e.Status.Status));
 		}
 
 		[Fact]

@@ -41,7 +41,7 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
 			_submitted = true;
 			lock (_commandsToResults)
 			{
-				foreach (ICommand command in _commandsToResults.Keys)
+				foreach (ICommand command in new System.Collections.ArrayList(_commandsToResults.Keys))
 				{
 					// The subscription is made before Submit so that a completion raised during
 					// Submit is not missed.
@@ -111,7 +111,7 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
 		}
 		private void FireCompletedEvent()
 		{
-			lock (this)
+			lock (_commandsToResults)
 			{
 				// Both the timer and the last completion call this method, so the flag lets
 				// Completed fire only once.

@@ -164,7 +164,7 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
             foreach (INode node in _jobs.NodesWithJobs)
             {
                 IVerb jobVerb = node.Verbs.Get("SelectJob");
-                ICommand cmd = jobVerb.CreateCommand();
+                ICommand cmd = jobVerb == null ? null : jobVerb.CreateCommand();
                 IDownloadJobCommand args = cmd == null ? null : cmd.Args as IDownloadJobCommand;
                 if (cmd == null || args == null)
                 {

@@ -45,8 +45,8 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
 				ArrayList nodesWithoutJobs = new ArrayList();
 				foreach (INode node in _groupedNodes)
 				{
-					// A node is missing from Jobs when it has no job source, no repository, or no
-					// job info for jobID.
+					// A node is missing from Jobs when it has no job source, no repository, no
+					// job info for jobID, or its template or named settings cannot be read.
 					if (!Jobs.Contains(node))
 					{
 						nodesWithoutJobs.Add(node);
@@ -121,10 +121,11 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
 			if (job == null)
 				return null;
 			
-			// Both lookups return null on any failure. The job is still created, with a null
-			// Settings or Image.
+			// Both lookups return null on any failure, and the node then has no job.
 			string settings = GetSettings(rr, job.SettingsName);
 			string itf = GetITF(job.Name, rr, job.TemplateName);
+			if (itf == null || (settings == null && (job.SettingsName != null) && (job.SettingsName != "")))
+				return null;
 
 
 			JobInstance ji = new JobInstance();
@@ -182,7 +183,7 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
 		private string[] GetITFs()
 		{
 			ArrayList itfs = new ArrayList();
-			// Hashtable order is not defined, and an Image may be null.
+			// Hashtable order is not defined.
 			foreach (JobInstance job in Jobs.Values)
 			{
 				itfs.Add(job.Image);

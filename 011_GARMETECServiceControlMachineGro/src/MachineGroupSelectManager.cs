@@ -144,9 +144,12 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
                 // A missing setting, or one of another type, is treated as empty.
                 if (groups == null) groups = new GroupSelectInfo[0];
 
-                foreach (GroupSelectInfo group in groups)
+                lock (this)
                 {
-                    _groupsToEnabled[group.GroupID] = group.Enabled;
+                    foreach (GroupSelectInfo group in groups)
+                    {
+                        _groupsToEnabled[group.GroupID] = group.Enabled;
+                    }
                 }
             }
         }

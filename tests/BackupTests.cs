@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -18,11 +19,16 @@ namespace Tests
 	{
 		readonly string _settings = Path.Combine(Path.GetTempPath(), "backup-tests-" + Guid.NewGuid().ToString("N"));
 		readonly StringBuilder _console = new StringBuilder();
-		readonly Process _host;
+		Process _host;
 
 		public BackupTests()
 		{
 			Directory.CreateDirectory(_settings);
+			StartHost();
+		}
+
+		void StartHost()
+		{
 			var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Run.BinFolder, "ServiceHost.exe") + "\"")
 			{
 				UseShellExecute = false,
@@ -41,10 +47,15 @@ namespace Tests
 
 		public void Dispose()
 		{
+			StopHost();
+			Directory.Delete(_settings, true);
+		}
+
+		void StopHost()
+		{
 			_host.StandardInput.WriteLine("quit");
 			if (!_host.WaitForExit(30000))
 				_host.Kill();
-			Directory.Delete(_settings, true);
 		}
 
 		/// <summary>
@@ -77,14 +88,17 @@ namespace Tests
 			}
 		}
 
-		/// <summary>One command line (and the bytes after it) to the backup server; its whole answer.</summary>
-		static byte[] Send(string line, byte[] body = null)
+		/// <summary>
+		/// One command line (and the bytes after it) to the backup server; its whole answer. A server that does
+		/// not end the connection within 20 s fails the test.
+		/// </summary>
+		static byte[] Send(string line, byte[] body = null, string newLine = "\n")
 		{
-			using (var client = new TcpClient("localhost", 51913))
+			using (var client = new TcpClient("localhost", 51913) { ReceiveTimeout = 20000 })
 			using (var ssl = new SslStream(client.GetStream(), false, delegate { return true; }))
 			{
-				ssl.AuthenticateAsClient("localhost", null, SslProtocols.Default, false);
-				byte[] command = Encoding.ASCII.GetBytes(line + "\n");
+				ssl.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
+				byte[] command = Encoding.ASCII.GetBytes(line + newLine);
 				ssl.Write(command, 0, command.Length);
 				if (body != null)
 					ssl.Write(body, 0, body.Length);
@@ -170,6 +184,22 @@ namespace Tests
 		}
 
 		[Fact]
+		public void EachInstallationMakesItsOwnServerCertificate()
+		{
+			string file = Path.Combine(_settings, "garmetec-galvarix-colos.pfx");
+			Assert.Equal("ERROR: missing Args\r\n", Text(Send("length 1")));
+			var first = new X509Certificate2(file);
+			Assert.True(first.HasPrivateKey);
+
+			// As on a new installation: no certificate in the settings folder yet.
+			StopHost();
+			File.Delete(file);
+			StartHost();
+			Assert.Equal("ERROR: missing Args\r\n", Text(Send("length 1")));
+			Assert.NotEqual(first.Thumbprint, new X509Certificate2(file).Thumbprint);
+		}
+
+		[Fact]
 		public void RefusalsAndMalformedCommands()
 		{
 			// A refused log-on ends the connection without a backup.
@@ -185,6 +215,12 @@ namespace Tests
 			Assert.Equal("ERROR: invalid argument - 'act' out of range\r\n", Text(Send("length -1 Administrator \"\"")));
 			Assert.Equal("ERROR: missing Args\r\n", Text(Send("length 1")));
 			Assert.StartsWith("Connect OK\r\nERROR: Exception caught - ", Text(Send("put " + damaged.Length + " Administrator \"\"", damaged)));
+
+			// A line longer than any command, without its end, ends the connection at once.
+			Stopwatch watch = Stopwatch.StartNew();
+			Assert.Empty(Send(new string('x', 2000), null, ""));
+			Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "the connection was not ended");
+			Assert.Equal("ERROR: missing args\r\n", Text(Send("get Administrator")));
 		}
 	}
 }

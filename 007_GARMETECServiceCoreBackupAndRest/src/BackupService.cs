@@ -9,10 +9,16 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using log4net;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
 using GARMETEC.Service.Api;
 using GARMETEC.Service.Api.Data;
 using GARMETEC.Service.Api.Utilities;
-using GARMETEC.Service.Core.BackupAndRestore.Properties;
 using GARMETEC.Service.Core.Interfaces;
 using GARMETEC.Service.Core.Utilities;
 
@@ -145,6 +151,11 @@ namespace GARMETEC.Service.Core.BackupAndRestore
 
                 if (!Char.IsControl(c))
                 {
+                    if (sb.Length == MAX_COMMAND_LENGTH)
+                    {
+                        throw new IOException("The command line is longer than " + MAX_COMMAND_LENGTH + " characters.");
+                    }
+
                     sb.Append(c);
                 }
             }
@@ -305,7 +316,7 @@ namespace GARMETEC.Service.Core.BackupAndRestore
         {
             NetworkStream s = client.GetStream();
             SslStream ssl = new SslStream(s, false, RemoteCertificateValidationHandler);
-            ssl.AuthenticateAsServer(ServerCertificate, false, System.Security.Authentication.SslProtocols.Default, false);
+            ssl.AuthenticateAsServer(ServerCertificate, false, System.Security.Authentication.SslProtocols.Tls12, false);
             return ssl;
         }
 
@@ -328,26 +339,55 @@ namespace GARMETEC.Service.Core.BackupAndRestore
         //Capped at this value to mitigate situation where acts are requested and never collected.
         private const int MAX_ACTS = 100;
 
+        // Longer than any command line ("get USER PASSWORD PROFILE" and the like).
+        private const int MAX_COMMAND_LENGTH = 1024;
+
         private static X509Certificate2 ServerCertificate
         {
             get
             {
                 if (_serverCertificate == null)
                 {
-                    // If we use a well-known certificate stored in code, we cannot interface with it
-                    // through a Windows certificate store because it is not installed. We need to explicitly
-                    // save it somewhere. We may as well put in the settings directory so it will be easy for the
-                    // admin to update in the future.
+                    // The certificate is made for this installation on first use, so it is not in a Windows
+                    // certificate store. We need to explicitly save it somewhere. We may as well put in the settings
+                    // directory so it will be easy for the admin to update in the future.
                     string filename = Path.Combine(NGWEnvironment.SettingsPath, "garmetec-galvarix-colos.pfx");
                     if (!File.Exists(filename))
                     {
-                        File.WriteAllBytes(filename, Resources.obdera_colos);
+                        CreateServerCertificate(filename);
                     }
 
                     _serverCertificate = new X509Certificate2(filename);
                 }
 
                 return _serverCertificate;
+            }
+        }
+
+        /// <summary>
+        /// Writes a self-signed certificate with a new private key to a password-less PKCS#12 file.
+        /// </summary>
+        private static void CreateServerCertificate(string filename)
+        {
+            SecureRandom random = new SecureRandom();
+            RsaKeyPairGenerator keyGenerator = new RsaKeyPairGenerator();
+            keyGenerator.Init(new KeyGenerationParameters(random, 2048));
+            AsymmetricCipherKeyPair keys = keyGenerator.GenerateKeyPair();
+            X509Name name = new X509Name("CN=BackupService");
+            Org.BouncyCastle.X509.X509V3CertificateGenerator generator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
+            generator.SetSerialNumber(new BigInteger(64, random).Add(BigInteger.One));
+            generator.SetIssuerDN(name);
+            generator.SetSubjectDN(name);
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddYears(20));
+            generator.SetPublicKey(keys.Public);
+            Org.BouncyCastle.X509.X509Certificate certificate =
+                generator.Generate(new Asn1SignatureFactory("SHA256WithRSA", keys.Private, random));
+            Pkcs12Store store = new Pkcs12StoreBuilder().Build();
+            store.SetKeyEntry("BackupService", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(certificate) });
+            using (FileStream fs = new FileStream(filename, FileMode.CreateNew, FileAccess.Write))
+            {
+                store.Save(fs, new char[0], random);
             }
         }
     }

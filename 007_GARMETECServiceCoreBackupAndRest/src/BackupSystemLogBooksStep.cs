@@ -113,7 +113,7 @@ namespace GARMETEC.Service.Core.BackupAndRestore
                     writer.WriteElementString("AccountId", record.AccountID);
                     writer.WriteElementString("CustomDetails", record.CustomDetails);
                     writer.WriteElementString("CustomViewerUri", record.CustomViewerURI ?? string.Empty);
-                    writer.WriteElementString("DateTime", record.DateTime.ToString(CultureInfo.InvariantCulture));
+                    writer.WriteElementString("DateTime", record.DateTime.ToString("o", CultureInfo.InvariantCulture));
                     writer.WriteElementString("Description", record.Description);
                     writer.WriteElementString("Operation", record.Operation);
                     writer.WriteElementString("Target", record.Target);
@@ -189,7 +189,7 @@ namespace GARMETEC.Service.Core.BackupAndRestore
                 string customDetails = reader.ReadElementString("CustomDetails");
                 string customId = reader.ReadElementString("CustomViewerUri");
                 string timeElement = reader.ReadElementString("DateTime");
-                DateTime dateTime = DateTime.Parse(timeElement, CultureInfo.InvariantCulture);
+                DateTime dateTime = DateTime.Parse(timeElement, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                 string description = reader.ReadElementString("Description");
                 string operation = reader.ReadElementString("Operation");
                 string target = reader.ReadElementString("Target");

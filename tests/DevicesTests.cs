@@ -4,11 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using GARMETEC.Service.Api;
 using GARMETEC.Service.Api.Data;
 using GARMETEC.Service.Api.Devices;
 using GARMETEC.Service.Api.Devices.Commands;
+using GARMETEC.Service.Devices;
+using GARMETEC.Service.Devices.Interfaces;
 using ServiceHost;
 using StandInPrinter;
 using Xunit;
@@ -282,6 +285,165 @@ namespace Tests
 			string ids = Run("diagnostics");
 			foreach (string name in new[] { "P1", "P2" })
 				Assert.Contains(name + " = " + Run("show " + name).Split(' ')[2], ids);
+		}
+
+		/// <summary>A command whose Perform throws instead of completing.</summary>
+		class ThrowingCommand : ICommandExecute
+		{
+			public event EventHandler<CommandCompleteEventArgs> Complete;
+
+			public void Perform()
+			{
+				throw new InvalidOperationException("broken");
+			}
+
+			public void Fail()
+			{
+				if (Complete != null)
+					Complete(this, new CommandCompleteEventArgs(this, CmdStatus.Failed()));
+			}
+
+			public string GetName(System.Globalization.CultureInfo ci)
+			{
+				return "Thrower";
+			}
+		}
+
+		[Fact]
+		public void CommandThatThrows_CompletesAsFailed_AndTheQueueMovesOn()
+		{
+			Add("P1", _printer);
+			CmdStatus thrown = null;
+			EventDelegate completed = e =>
+			{
+				CommandCompletedEvent end = (CommandCompletedEvent)e;
+				if (end.CommandName == "Thrower")
+					thrown = end.Status;
+			};
+			IEventManager events = (IEventManager)_host.Container.GetService(typeof(IEventManager));
+			events.Subscribe(completed, typeof(CommandCompletedEvent));
+			((ICommandService)((INodeManager)_host.Services.GetService("Node Manager")).LookUp("P1")).Submit(new ThrowingCommand());
+
+			Assert.Contains("SelectJob OK", Run("verb P1 SelectJob J1"));
+			Assert.Equal("J1", _printer.CurrentJob);
+			Assert.NotNull(thrown);
+			Assert.Equal(CmdResponse.Failed, thrown.Status);
+			events.Unsubscribe(completed, typeof(CommandCompletedEvent));
+		}
+
+		/// <summary>A connection that counts the handlers of its Removed event.</summary>
+		class CountingConnection : IConnection
+		{
+			public int RemovedHandlers;
+			public string URI { get { return "Counting:1"; } }
+			public IConnection Root { get { return this; } }
+			public bool IsOpen { get { return false; } }
+			public void Open() { }
+			public void Close() { }
+			public void Send(byte[] data) { }
+			public event EventHandler<BytesReceivedEventArgs> Bytes { add { } remove { } }
+			public event EventHandler Opened { add { } remove { } }
+			public event EventHandler Removed
+			{
+				add { Interlocked.Increment(ref RemovedHandlers); }
+				remove { Interlocked.Decrement(ref RemovedHandlers); }
+			}
+		}
+
+		[Fact]
+		public void CommandQueueOfANewConnection_AskedForByThreadsAtOnce_WatchesItsRemovalOnce()
+		{
+			Add("P1", _printer);
+			INode node = ((INodeManager)_host.Services.GetService("Node Manager")).LookUp("P1");
+			IDeviceDriver driver = (IDeviceDriver)node.GetType().GetProperty("Driver").GetValue(node, null);
+			PropertyInfo commands = node.GetType().GetProperty("Commands", BindingFlags.Instance | BindingFlags.NonPublic);
+			IConnection original = driver.Connection;
+			try
+			{
+				for (int round = 0; round < 1000; round++)
+				{
+					CountingConnection connection = new CountingConnection();
+					driver.Connection = connection;
+					Barrier barrier = new Barrier(4);
+					Thread[] threads = new Thread[4];
+					for (int i = 0; i < threads.Length; i++)
+					{
+						threads[i] = new Thread(() => { barrier.SignalAndWait(); commands.GetValue(node, null); });
+						threads[i].Start();
+					}
+					foreach (Thread thread in threads)
+						thread.Join();
+					Assert.Equal(1, connection.RemovedHandlers);
+				}
+			}
+			finally
+			{
+				driver.Connection = original;
+			}
+		}
+
+		/// <summary>The poll targets of one command queue.</summary>
+		class Targets : ICommandTargetsOnQueue
+		{
+			readonly IPollTarget[] _targets;
+
+			public Targets(int count)
+			{
+				_targets = new IPollTarget[count];
+				for (int i = 0; i < count; i++)
+					_targets[i] = new Target();
+			}
+
+			public long Length { get { return _targets.Length; } }
+			public IPollTarget[] CommandTargets { get { return _targets; } }
+			public bool CanPoll { get { return true; } }
+		}
+
+		class Target : IPollTarget
+		{
+			public int Polled;
+			public object Tag { get; set; }
+			public Guid ID { get { return Guid.Empty; } }
+		}
+
+		static Func<IPollTarget> Iterator(ICommandTargetsOnQueue targets)
+		{
+			object iterator = Activator.CreateInstance(typeof(NodeManager).Assembly.GetType("GARMETEC.Service.Devices.CommandTargetIterator"), targets);
+			return (Func<IPollTarget>)Delegate.CreateDelegate(typeof(Func<IPollTarget>), iterator, "GetNext");
+		}
+
+		[Fact]
+		public void CommandTargetIterator_GivesNullWithoutTargets_AndEachTargetInTurnToConcurrentCallers()
+		{
+			Assert.Null(Iterator(new Targets(0))());
+
+			Targets targets = new Targets(3);
+			Func<IPollTarget> next = Iterator(targets);
+			Exception failure = null;
+			Barrier barrier = new Barrier(4);
+			Thread[] threads = new Thread[4];
+			for (int i = 0; i < threads.Length; i++)
+			{
+				threads[i] = new Thread(() =>
+				{
+					try
+					{
+						barrier.SignalAndWait();
+						for (int n = 0; n < 750000; n++)
+							Interlocked.Increment(ref ((Target)next()).Polled);
+					}
+					catch (Exception e)
+					{
+						failure = e;
+					}
+				});
+				threads[i].Start();
+			}
+			foreach (Thread thread in threads)
+				thread.Join();
+			Assert.Null(failure);
+			foreach (IPollTarget target in targets.CommandTargets)
+				Assert.Equal(1000000, ((Target)target).Polled);
 		}
 	}
 }

@@ -144,9 +144,16 @@ namespace GARMETEC.Service.Devices
 
 		protected override void Dispose(bool disposing)
 		{
-			// Event handlers are unhooked only in Cleanup, once the command finishes or stalls.
+			// A monitor disposed before its command finishes or stalls unhooks its event handlers
+			// here and reports nothing more; otherwise Cleanup has already unhooked them.
 			if (disposing)
-				_timer.Dispose();
+				lock (this)
+				{
+					if (!_completed)
+						Cleanup();
+					_completed = true;
+					_timer.Dispose();
+				}
 		}
 		#endregion
 	}

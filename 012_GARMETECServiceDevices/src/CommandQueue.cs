@@ -390,6 +390,26 @@ namespace GARMETEC.Service.Devices
             catch (Exception ex)
             {
                 _log.Error(ex);
+                // A command that cannot run, or whose Perform throws, completes as failed the way
+                // OnCommandCompleted completes one, so the queue moves on. A command that already
+                // completed (and may have been followed by the next) is left alone.
+                lock (this)
+                {
+                    if (_current == cmd)
+                    {
+                        ICommandExecute exec = cmd.Args as ICommandExecute;
+                        if (exec != null)
+                        {
+                            exec.Complete -= OnCommandCompleted;
+                            ICommandProgress prog = exec as ICommandProgress;
+                            if (prog != null)
+                                prog.Progress -= OnCommandProgress;
+                        }
+                        OnCompleted(_current, new CmdStatus(CmdResponse.Failed, new LocalisedMessage(ex.Message)), null, GetPublisher(_current));
+                        _current = null;
+                        AsyncProcessNextItem();
+                    }
+                }
             }
             finally
             {

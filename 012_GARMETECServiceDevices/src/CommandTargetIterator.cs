@@ -28,12 +28,20 @@ namespace GARMETEC.Service.Devices
 
 			// snapshot of the command queue.
 			IPollTarget[] targets = _queue.CommandTargets;
+			// Null while the queue has no targets yet.
+			if (targets.Length == 0)
+				return null;
 
-			IPollTarget ret = targets[_pollingPosition++];
-			// The position wraps, giving round-robin order; with 3 targets it runs 0, 1, 2, 0.
-			_pollingPosition %= targets.Length;
+			// The position is read, advanced and wrapped under one lock, so concurrent callers
+			// neither skip nor repeat a target.
+			lock (this)
+			{
+				IPollTarget ret = targets[_pollingPosition++];
+				// The position wraps, giving round-robin order; with 3 targets it runs 0, 1, 2, 0.
+				_pollingPosition %= targets.Length;
 
-			return ret;
+				return ret;
+			}
 		}
 		#endregion
 	}

@@ -76,8 +76,10 @@ namespace GARMETEC.Service.Devices
             get
             {
                 // This is a new snapshot on each read; changes to it do not reach the live groups.
+                // The groups are read from Groups, a copy taken under the list lock, so a group
+                // created or removed meanwhile cannot break the enumeration.
                 List<GroupInfo> list = new List<GroupInfo>();
-                foreach (Group grp in _groupList )
+                foreach (Group grp in Groups )
                         list.Add(grp.GetInfo());
 
                 Hashtable ht = new Hashtable();
@@ -172,19 +174,25 @@ namespace GARMETEC.Service.Devices
             if (description == null)
                 throw new ArgumentNullException("description");
 
-            // Names must be unique. The check is exact and case-sensitive.
-            if (LookUp(description) != null)
-                throw new CoreLocalisedException(
-                    RemotableResourceManager.Instance,
-                    "Error_Name_InUse",
-                    description);
-            
-            IGroup device = new Group(
-                                description,
-                                Guid.NewGuid(),
-                                base.Context);
+            // Names must be unique. The check is exact and case-sensitive. The check and the add
+            // hold the list lock together, so two groups of one name cannot both be added (the
+            // Created event is only queued meanwhile).
+            IGroup device;
+            lock (_groupList)
+            {
+                if (LookUp(description) != null)
+                    throw new CoreLocalisedException(
+                        RemotableResourceManager.Instance,
+                        "Error_Name_InUse",
+                        description);
 
-            AddGroup(device);
+                device = new Group(
+                                    description,
+                                    Guid.NewGuid(),
+                                    base.Context);
+
+                AddGroup(device);
+            }
             return device;
         }
 
@@ -211,8 +219,8 @@ namespace GARMETEC.Service.Devices
                                         GroupEvent.ChangeHint.Created,
                                         group);
 
-            // Publishing happens outside the list lock, so handlers can call back into the
-            // manager.
+            // Publishing happens outside this method's list lock (Create still holds its own while
+            // the event is queued), so handlers can call back into the manager.
             Context.Events.Publish(groupEvent);
 
             return true;

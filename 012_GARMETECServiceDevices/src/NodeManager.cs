@@ -525,10 +525,11 @@ namespace GARMETEC.Service.Devices
 					{
 						cq = new CommandQueue(Context.Events);
 						_commandQueues.Add(rootConn, cq);
-					}
 
-					// The Removed handler drops the queue when its root connection goes away.
-					rootConn.Removed += conn_ConnectionRemoved;
+						// The Removed handler drops the queue when its root connection goes away.
+						// Only the thread that adds the queue subscribes, so it runs once.
+						rootConn.Removed += conn_ConnectionRemoved;
+					}
 				}
 
 				return cq;

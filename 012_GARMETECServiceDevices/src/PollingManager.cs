@@ -162,14 +162,16 @@ namespace GARMETEC.Service.Devices
 					PollTarget pollTarget = pollingStrategy.GetNext() as PollTarget;
 					if (pollTarget != null)
 					{
-						// Failures from a single node are dropped so one device cannot halt
+						// Failures from a single node are logged and dropped so one device cannot halt
 						// polling.
 						try
 						{
 							PollNode(pollTarget.Node);
 						}
-						catch(Exception)
+						catch(Exception ex)
 						{ 
+							if ( _log.IsDebugEnabled )
+								_log.Info(string.Format(LOGFORMAT, "Exception polling " + pollTarget.Node.Name + ": " + ex.Message));
 						}
 					}
 				}

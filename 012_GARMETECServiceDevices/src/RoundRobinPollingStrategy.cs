@@ -72,8 +72,9 @@ namespace GARMETEC.Service.Devices
 			Random r = new Random((int)DateTime.Now.Ticks);
 			for(int i=0; i<_masterPollQueue.Length/2; i++)
 			{
-				int p = r.Next(_masterPollQueue.Length-1);
-				int t = r.Next(_masterPollQueue.Length-1);
+				// Next's upper bound is exclusive, so Length lets every slot, the last too, be picked.
+				int p = r.Next(_masterPollQueue.Length);
+				int t = r.Next(_masterPollQueue.Length);
 
 				CommandTargetIterator tmp = _masterPollQueue[p];
 				_masterPollQueue[p] = _masterPollQueue[t];

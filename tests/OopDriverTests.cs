@@ -205,9 +205,36 @@ namespace Tests
 			Assert.Contains("ProbeSet = yes", properties);
 			Assert.DoesNotContain("ProbeDrop", properties);
 		}
+
+		[Fact]
+		public void ACommandThatThrowsInTheHost_Fails_AndTheNextOneRuns()
+		{
+			Run("property OutOfProcess_OopProbe true bool");
+			Run("add P1 OopProbe:M Tcp:127.0.0.1:" + _printer.Port);
+			Run("verb P1 SetConfig Throw=yes");
+			Assert.Contains("Poll Failed", Run("verb P1 Poll"));
+			Run("verb P1 SetConfig Throw=no");
+			Assert.Contains("Poll OK", Run("verb P1 Poll"));
+		}
+
+		[Fact]
+		public void HostDiesDuringACommand_TheCommandEnds_AndTheNextOneRuns()
+		{
+			string block = Path.Combine(_settings, "block");
+			File.WriteAllText(block, string.Empty);
+			Run("property OutOfProcess_OopProbe true bool");
+			Run("add P1 OopProbe:M Tcp:127.0.0.1:" + _printer.Port);
+			Run("verb P1 SetConfig Block=" + block);
+			int host = Assert.Single(Hosts());
+			// the poll waits in the host until the host is killed
+			using (new Timer(state => { Process.GetProcessById(host).Kill(); File.Delete(block); }, null, 3000, Timeout.Infinite))
+				Assert.Matches("Poll (OK|Failed)", Run("verb P1 Poll"));
+			Assert.Contains("Poll OK", Run("verb P1 Poll"));
+		}
 	}
 
-	/// <summary>A driver whose Poll, run in PrinterHost, changes each kind of state the host reports back.</summary>
+	/// <summary>A driver whose Poll, run in PrinterHost, changes each kind of state the host reports back, or throws
+	/// while its configuration holds Throw=yes, or waits while the file that Block names is there.</summary>
 	public class ProbeFactory : IDeviceDriverFactory
 	{
 		public DeviceDriverInfo[] GetSupportedDevices()
@@ -264,12 +291,16 @@ namespace Tests
 
 			public void Perform()
 			{
+				IPlugInConfig config = (IPlugInConfig)_driver._node.GetService(typeof(IPlugInConfig));
+				if ("yes".Equals(config.GetProperty("Throw", null)))
+					throw new InvalidOperationException("The probe throws.");
+				while (File.Exists(config.GetProperty("Block", string.Empty) as string))
+					Thread.Sleep(100);
 				_driver._bag.BeginUpdate();
 				_driver._bag["Step"] = "1";
 				_driver._bag["Step"] = "2";
 				_driver._bag.Remove("Init");
 				_driver._bag.CompletedUpdate();
-				IPlugInConfig config = (IPlugInConfig)_driver._node.GetService(typeof(IPlugInConfig));
 				config.SetProperty("Polls", ++_driver._polls);
 				config.RemoveProperty("Drop");
 				ISystemProperties properties = (ISystemProperties)_driver._node.SystemServiceContainer.GetService("SystemProperties");

@@ -95,7 +95,10 @@ namespace PrinterHost
          
             IVerbFactory factory = _driver as IVerbFactory;
            
-            foreach (IVerbExecute verb in factory.CreateVerbs())
+            IVerbExecute[] verbs = factory == null ? null : factory.CreateVerbs();
+            if (verbs == null)
+                return null;
+            foreach (IVerbExecute verb in verbs)
             {
                 if (verb.Name == verbName)
                 {

@@ -50,9 +50,13 @@ namespace PrinterHost
                 ssc.Add("SystemProperties", new SystemProperties(systemProperties));
             }
 
-            ConnectivityClient.Service = new CachedConnectivityService(ssc);
+            // The service is global, so one enumeration at a time uses its own system properties.
+            lock (_factories)
+            {
+                ConnectivityClient.Service = new CachedConnectivityService(ssc);
 
-            return factory.GetSupportedDevices();
+                return factory.GetSupportedDevices();
+            }
         }
 
         #endregion

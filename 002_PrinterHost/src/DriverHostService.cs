@@ -64,7 +64,7 @@ namespace PrinterHost
         {
             // Runs on a pool thread, so the remote caller returns at once. The result arrives only
             // through handler.Complete.
-            ThreadStart doWork = delegate()
+            ThreadStart doWork = Completing(handler, callbackState, delegate()
             {
                 Driver driver = GetDriver(token, state);
 
@@ -81,7 +81,7 @@ namespace PrinterHost
                 Result.CmdResultObject = cea.Result;
 
                 handler.Complete(Result, callbackState);
-            };
+            });
 
             // The delegate is passed as state so CallbackComplete can call EndInvoke on the same
             // instance.
@@ -102,6 +102,31 @@ namespace PrinterHost
             catch (Exception ex)
             {
             }
+        }
+
+        /// <summary>
+        /// Wraps the work so that an exception from it (an unknown token, a command that throws)
+        /// still reaches the caller: its handler completes as failed, the message as the reason.
+        /// </summary>
+        private static ThreadStart Completing(IDriverResultHandler handler, Object callbackState, ThreadStart work)
+        {
+            return delegate()
+            {
+                try
+                {
+                    work();
+                }
+                catch (Exception ex)
+                {
+                    DriverResult Result = new DriverResult();
+                    Result.State.SystemProperties = new Change[0];
+                    Result.State.PropertyBag = new Change[0];
+                    Result.State.Configuration = new Change[0];
+                    Result.Status = PrinterHost.Result.Fail;
+                    Result.Reason = ex.Message;
+                    handler.Complete(Result, callbackState);
+                }
+            };
         }
 
         /// <summary>
@@ -128,7 +153,7 @@ namespace PrinterHost
 
         public void DownloadJob(string token, DriverState state, IMachineSpecificJob[] jobs, IDriverResultHandler resultCallback, Object callbackState)
         {
-            ThreadStart doWork = delegate()
+            ThreadStart doWork = Completing(resultCallback, callbackState, delegate()
             {
                 Driver driver = GetDriver(token, state);
 
@@ -150,14 +175,14 @@ namespace PrinterHost
                 Result.CmdResultObject = cea.Result;
 
                 resultCallback.Complete(Result, callbackState);
-            };
+            });
 
             doWork.BeginInvoke(CallbackComplete, doWork);
         }
 
         public void DownloadJob(string token, DriverState state, IMachineSpecificJob job, IDriverResultHandler resultCallback, Object callbackState)
         {
-            ThreadStart doWork = delegate()
+            ThreadStart doWork = Completing(resultCallback, callbackState, delegate()
             {
                 Driver driver = GetDriver(token, state);
 
@@ -175,9 +200,10 @@ namespace PrinterHost
 
                 Result.Reason = (String)cea.Status.Reason;
                 Result.Status = (cea.Status.Status == CmdResponse.OK) ? Result.Status = PrinterHost.Result.OK : Result.Status = PrinterHost.Result.Fail;
+                Result.CmdResultObject = cea.Result;
 
                 resultCallback.Complete(Result, callbackState);
-            };
+            });
 
             doWork.BeginInvoke(CallbackComplete, doWork);
         }

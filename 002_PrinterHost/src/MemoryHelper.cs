@@ -18,9 +18,9 @@ namespace PrinterHost
 
         public static void Start()
         {
-            // Only the period is set here. The collection below runs at once on the calling
-            // thread.
-            _timer.Change(Timeout.Infinite, (int)TimeSpan.FromMinutes(5).TotalMilliseconds);
+            // The timer first fires one period from now. The collection below runs at once on the
+            // calling thread.
+            _timer.Change((int)TimeSpan.FromMinutes(5).TotalMilliseconds, (int)TimeSpan.FromMinutes(5).TotalMilliseconds);
             DoCollection();
         }
 

@@ -272,7 +272,7 @@ namespace PrinterHost
             System.String stringKey = key as System.String;
 
             if (stringKey == null)
-                throw new ArgumentException("key", "key must be a string");
+                throw new ArgumentException("key must be a string", "key");
 
             SetProperty(stringKey, value);
         }
@@ -291,7 +291,7 @@ namespace PrinterHost
             System.String stringKey = key as System.String;
 
             if (stringKey == null)
-                throw new ArgumentException("key", "key must be a string");
+                throw new ArgumentException("key must be a string", "key");
 
             return (Contains(stringKey));
         }
@@ -305,7 +305,7 @@ namespace PrinterHost
             _lock.AcquireReaderLock(Timeout.Infinite);
             try
             {
-                return new DWEnumerator(this, _dictionary.GetEnumerator());
+                return new DWEnumerator(this, new Dictionary<string, object>(_dictionary).GetEnumerator());
             }
             finally
             {
@@ -361,7 +361,7 @@ namespace PrinterHost
 
             System.String stringKey = key as System.String;
             if (stringKey == null)
-                throw new ArgumentException("key", "key must be a string");
+                throw new ArgumentException("key must be a string", "key");
 
             RemoveProperty(stringKey);
         }
@@ -397,7 +397,7 @@ namespace PrinterHost
 
                 System.String stringKey = key as System.String;
                 if (stringKey == null)
-                    throw new ArgumentException("key", "key must be a string");
+                    throw new ArgumentException("key must be a string", "key");
 
                 // The internal method gets a reference to the old value. But we don't need it.
                 return GetProperty(stringKey, null);
@@ -409,7 +409,7 @@ namespace PrinterHost
 
                 System.String stringKey = key as System.String;
                 if (stringKey == null)
-                    throw new ArgumentException("key", "key must be a string");
+                    throw new ArgumentException("key must be a string", "key");
 
                 // The internal method gets a reference to the old value. But we don't need it here.
                 // That way subsequent listeners don't hold the you can't touch that lock because I have it
@@ -752,7 +752,7 @@ namespace PrinterHost
                         throw new InvalidOperationException("Collection was modified");
                     }
 
-                    return new CollectionEnumerator(_config, _collection.GetEnumerator());
+                    return new CollectionEnumerator(_config, new List<T>(_collection).GetEnumerator());
                 }
                 finally
                 {

@@ -93,9 +93,11 @@ namespace PrinterHost
 
         static void SignalLoaded(string startedEvent)
         {
-            EventWaitHandle eventHandle = EventWaitHandle.OpenExisting(startedEvent, EventWaitHandleRights.Modify);
-            // trigger event
-            eventHandle.Set();
+            using (EventWaitHandle eventHandle = EventWaitHandle.OpenExisting(startedEvent, EventWaitHandleRights.Modify))
+            {
+                // trigger event
+                eventHandle.Set();
+            }
         }
 
         static void OnApplicationIdle(object sender, EventArgs e)

@@ -65,6 +65,7 @@ namespace OopDriver
         public static void OnProcessTerminated(Process p)
         {
             List<Guid> toRemove = new List<Guid>();
+            List<OutstandingOperation> terminated = new List<OutstandingOperation>();
             lock(_outstandingCallbacks)
             {
                 foreach(KeyValuePair<Guid, OutstandingOperation> kvp in _outstandingCallbacks)
@@ -77,8 +78,20 @@ namespace OopDriver
 
                 foreach(Guid id in toRemove)
                 {
+                    terminated.Add(_outstandingCallbacks[id]);
                     _outstandingCallbacks.Remove(id);
                 }
+            }
+
+            // No result comes from a host that has gone: its operations complete as failed, through
+            // their handlers as in Complete (so a download's temporary copies are removed).
+            DriverResult failed = new DriverResult();
+            failed.State.SystemProperties = failed.State.PropertyBag = failed.State.Configuration = new Change[0];
+            failed.Status = Result.Fail;
+            foreach (OutstandingOperation opType in terminated)
+            {
+                opType.Handler(failed);
+                opType.Compl.SignalComplete(CmdStatus.Failed(), null);
             }
         }
 

@@ -134,6 +134,7 @@ namespace OopDriver
 
         void OnDownloadJob(IOperationCompletion cex)
         {
+            ImageResolver.IImageCopy copy = null;
             try
             {
                 var cmd = cex as IDownloadJobCommand;
@@ -141,10 +142,10 @@ namespace OopDriver
                 var host = _pm.GetDriver();
                 // The job image is replaced by a rewritten copy whose logo fields point at local
                 // temporary files.
-                var copy = ImageResolver.ResolveImage(_callback.SystemServiceContainer, ((IJobInstance)cmd.Job).Image);
+                copy = ImageResolver.ResolveImage(_callback.SystemServiceContainer, ((IJobInstance)cmd.Job).Image);
                 ((IJobInstance)cmd.Job).Image = copy.ImageXml;
-                // The temporary copies are deleted only when the host reports the result, so they
-                // stay in place for the whole download.
+                // The temporary copies are deleted when the host reports the result (or the call to
+                // it fails), so they stay in place for the whole download.
                 var handler = new CallbackCreator.DriverResultHandler(result =>
                 {
                     copy.Dispose();
@@ -155,6 +156,8 @@ namespace OopDriver
             }
             catch (RemotingException)
             {
+                if (copy != null)
+                    copy.Dispose();
                 _pm.Close();
                 _propertyBag["Status"] = new GARMETEC.Service.Api.Devices.Standard.DeviceStatus(GARMETEC.Service.Api.Devices.Standard.Status.DISCONNECTED);
                 cex.SignalComplete(CmdStatus.Failed(), null);
@@ -163,6 +166,7 @@ namespace OopDriver
 
         void OnDownloadJobs(IOperationCompletion cex)
         {
+            ImageResolver.IImageCopies copies = null;
             try
             {
                 var cmd = cex as IMultipleDownloadJobCommand;
@@ -175,7 +179,7 @@ namespace OopDriver
 
                 // All images are resolved in one call, so a logo used by several jobs is copied
                 // once into a single temporary folder.
-                var copies = ImageResolver.ResolveImage(_callback.SystemServiceContainer, images);
+                copies = ImageResolver.ResolveImage(_callback.SystemServiceContainer, images);
                 // ImageXmls keeps the input order, so index i maps back to job i.
                 for (int i = 0; i < images.Length; i++)
                     ((IJobInstance)cmd.Jobs[i]).Image = copies.ImageXmls[i];
@@ -190,6 +194,8 @@ namespace OopDriver
             }
             catch (RemotingException)
             {
+                if (copies != null)
+                    copies.Dispose();
                 _pm.Close();
                 _propertyBag["Status"] = new GARMETEC.Service.Api.Devices.Standard.DeviceStatus(GARMETEC.Service.Api.Devices.Standard.Status.DISCONNECTED);
                 cex.SignalComplete(CmdStatus.Failed(), null);

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using log4net;
 using System.Runtime.Remoting;
 using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Win32.SafeHandles;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.IO;
@@ -127,10 +129,15 @@ namespace OopDriver
                     process_Exited(_process, EventArgs.Empty);
                 }
                 
-                bool signalled = mono ? p.StandardOutput.ReadLineAsync().Wait(PROCESS_START_TIMEOUT) : eh.WaitOne(PROCESS_START_TIMEOUT);
+                // A host that exits before it signals ends the wait at once: on Mono its output ends
+                // without a line, elsewhere its process handle is signalled.
+                Task<string> started = mono ? p.StandardOutput.ReadLineAsync() : null;
+                bool signalled = mono ? started.Wait(PROCESS_START_TIMEOUT) && started.Result != null
+                    : WaitHandle.WaitAny(new WaitHandle[] { eh, new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(p.Handle, false) } }, PROCESS_START_TIMEOUT) == 0;
                 if (!signalled)
                 {
                     _log.Error("Timeout starting PrinterHost process");
+                    throw new RemotingException("The PrinterHost process did not start.");
                 }
             }
             return id;
@@ -141,8 +148,13 @@ namespace OopDriver
             ProcessExitEventArgs ea = new ProcessExitEventArgs(sender as Process);
             lock (_driverLock)
             {
-                _process = null;
-                _client = null;
+                // Only the current host's exit clears it: a host left behind by Close may exit
+                // after a new one has started.
+                if (sender == _process)
+                {
+                    _process = null;
+                    _client = null;
+                }
             }
             OnProcessExited(ea);
         }

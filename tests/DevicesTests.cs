@@ -331,6 +331,17 @@ namespace Tests
 			events.Unsubscribe(completed, typeof(CommandCompletedEvent));
 		}
 
+		/// <summary>Runs the work on that many threads, started together; returns when all have ended.</summary>
+		static void AtOnce(int count, ThreadStart work)
+		{
+			Barrier barrier = new Barrier(count);
+			Thread[] threads = Enumerable.Range(0, count).Select(i => new Thread(() => { barrier.SignalAndWait(); work(); })).ToArray();
+			foreach (Thread thread in threads)
+				thread.Start();
+			foreach (Thread thread in threads)
+				thread.Join();
+		}
+
 		/// <summary>A connection that counts the handlers of its Removed event.</summary>
 		class CountingConnection : IConnection
 		{
@@ -364,15 +375,7 @@ namespace Tests
 				{
 					CountingConnection connection = new CountingConnection();
 					driver.Connection = connection;
-					Barrier barrier = new Barrier(4);
-					Thread[] threads = new Thread[4];
-					for (int i = 0; i < threads.Length; i++)
-					{
-						threads[i] = new Thread(() => { barrier.SignalAndWait(); commands.GetValue(node, null); });
-						threads[i].Start();
-					}
-					foreach (Thread thread in threads)
-						thread.Join();
+					AtOnce(4, () => commands.GetValue(node, null));
 					Assert.Equal(1, connection.RemovedHandlers);
 				}
 			}
@@ -420,27 +423,18 @@ namespace Tests
 			Targets targets = new Targets(3);
 			Func<IPollTarget> next = Iterator(targets);
 			Exception failure = null;
-			Barrier barrier = new Barrier(4);
-			Thread[] threads = new Thread[4];
-			for (int i = 0; i < threads.Length; i++)
+			AtOnce(4, () =>
 			{
-				threads[i] = new Thread(() =>
+				try
 				{
-					try
-					{
-						barrier.SignalAndWait();
-						for (int n = 0; n < 750000; n++)
-							Interlocked.Increment(ref ((Target)next()).Polled);
-					}
-					catch (Exception e)
-					{
-						failure = e;
-					}
-				});
-				threads[i].Start();
-			}
-			foreach (Thread thread in threads)
-				thread.Join();
+					for (int n = 0; n < 750000; n++)
+						Interlocked.Increment(ref ((Target)next()).Polled);
+				}
+				catch (Exception e)
+				{
+					failure = e;
+				}
+			});
 			Assert.Null(failure);
 			foreach (IPollTarget target in targets.CommandTargets)
 				Assert.Equal(1000000, ((Target)target).Polled);

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the printer maker's native TixConv library (TixConv.dll), which cannot be had.
- * Built as libTixConv.so by 003_GARMETEC/GARMETEC.TixConversion.csproj; TixConvWrapper loads it under Mono.
+ * Built as libTixConv.so by GARMETEC.TixConversion/GARMETEC.TixConversion.csproj; TixConvWrapper loads it under Mono.
  * Bitmap handles are the libgdiplus bitmaps that Mono's Bitmap.GetHbitmap() hands over and that
  * Image.FromHbitmap() copies; output buffers come from malloc (Mono's Marshal.FreeCoTaskMem is free).
  *

@@ -13,8 +13,8 @@ namespace GARMETEC.Service.Core.Interfaces
 		[System.Flags()]
 		public enum RunMode
 		{
-			Local  = 0x1, // Indicåtes that the class runs on the client pc
-			Remote = 0x2, // Indicåtes that the class contacts the remote service
+			Local  = 0x1, // Indicates that the class runs on the client pc
+			Remote = 0x2, // Indicates that the class contacts the remote service
 			/// <summary>
 			/// Both is the bitwise union of Local and Remote, so a test for either flag also
 			/// matches Both.

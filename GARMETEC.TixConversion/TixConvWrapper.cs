@@ -174,11 +174,10 @@ namespace GARMETEC.TixConversion
             {
                 hBitmap = bmp.GetHbitmap();
                 result = PadBitmap(hBitmap, leftPadding, rightPadding, topPadding);
-                Bitmap bmpResult = Image.FromHbitmap(result);
 
                 // Finally still runs after this return, so both handles are deleted once
                 // FromHbitmap has copied the result.
-                return bmpResult;
+                return Image.FromHbitmap(result);
             }
             catch (Exception ex)
             {

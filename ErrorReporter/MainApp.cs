@@ -88,19 +88,19 @@ namespace ErrorReporter
 				if(s.StartsWith("/"))
 				{
 					// this is one of ours, parse it
-					int indexed = s.IndexOf('=');
+					int equalsIndex = s.IndexOf('=');
 
 					// Don't do IndexOf('/'),cause / is a valid character in msg and args for MessageBox
-					string directive = s.Substring(1, (indexed == -1) ? (s.Length - 1) : (indexed - 1));
+					string directive = s.Substring(1, (equalsIndex == -1) ? (s.Length - 1) : (equalsIndex - 1));
 
-					string args2 = string.Empty;
+					string value = string.Empty;
 
-					if(indexed != -1)
+					if(equalsIndex != -1)
 					{
-						args2 = s.Substring(indexed + 1);
+						value = s.Substring(equalsIndex + 1);
 					}
 
-					this.ProcessDirective(directive, args2);
+					this.ProcessDirective(directive, value);
 				}
 			}
 		}

@@ -170,11 +170,11 @@ namespace GARMETEC.Service.Core.BackupAndRestore
                 reader.ReadStartElement("JobData");
                 string jobId = reader.ReadElementString("JobId");
                 string itemData = reader.ReadOuterXml();
-                IDictionary temp = null;
-                CoreDictionaryPersistence.SetXml("DataItems", itemData, ref temp);
+                IDictionary dataItems = null;
+                CoreDictionaryPersistence.SetXml("DataItems", itemData, ref dataItems);
                 reader.ReadEndElement();
 
-                ((IWritableRemoteDataSourceProvider)rds).SetData(jobId, temp);
+                ((IWritableRemoteDataSourceProvider)rds).SetData(jobId, dataItems);
             }
         }
 

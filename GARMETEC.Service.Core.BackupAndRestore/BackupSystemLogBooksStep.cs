@@ -46,10 +46,10 @@ namespace GARMETEC.Service.Core.BackupAndRestore
 
             ISystemLogBookManager slbm = (ISystemLogBookManager)ccm.GetService("System LogBook Manager");
 
-            // RestoreLogBooks will read to the next element in the series.
+            // RestoreLogBook will read to the next element in the series.
             do
             {
-                RestoreLogBooks(reader, slbm);                
+                RestoreLogBook(reader, slbm);                
             } while (reader.Name != "BackupSystemLogBooks");
 
             reader.ReadEndElement();
@@ -140,7 +140,7 @@ namespace GARMETEC.Service.Core.BackupAndRestore
 
         #region Full Restore
 
-        private static void RestoreLogBooks(XmlReader reader, ISystemLogBookManager slbm)
+        private static void RestoreLogBook(XmlReader reader, ISystemLogBookManager slbm)
         {
             reader.ReadStartElement("SystemLogBook");
             string name = reader.ReadElementString("Name");
@@ -187,7 +187,7 @@ namespace GARMETEC.Service.Core.BackupAndRestore
                 reader.ReadStartElement("Record");
                 string accountId = reader.ReadElementString("AccountId");
                 string customDetails = reader.ReadElementString("CustomDetails");
-                string customId = reader.ReadElementString("CustomViewerUri");
+                string customViewerUri = reader.ReadElementString("CustomViewerUri");
                 string timeElement = reader.ReadElementString("DateTime");
                 DateTime dateTime = DateTime.Parse(timeElement, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                 string description = reader.ReadElementString("Description");
@@ -195,7 +195,7 @@ namespace GARMETEC.Service.Core.BackupAndRestore
                 string target = reader.ReadElementString("Target");
                 string userName = reader.ReadElementString("Username");
                 SystemLogBookRecord record = new SystemLogBookRecord(dateTime, userName, accountId, operation, target,
-                                                                      description, customId, customDetails);
+                                                                      description, customViewerUri, customDetails);
                 reader.ReadEndElement();
                 logBook.Add(record);
             }

@@ -45,13 +45,13 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
 				{
 					// The subscription is made before Submit so that a completion raised during
 					// Submit is not missed.
-					_eventManager.Subscribe(new EventDelegate(OnCommandCompleted), typeof (CommandCompletedEvent), (IPublisher) command);
+					_eventManager.Subscribe(new EventDelegate(OnCommandCompleted), typeof (CommandCompletedEvent), command);
 					command.Submit();
 				}
 			}
-			// A period of -1 makes the timer fire only once. The default of 150000 ms is 150
+			// An infinite period makes the timer fire only once. The default of 150000 ms is 150
 			// seconds, counted from the end of submission.
-			_timer = new System.Threading.Timer(new System.Threading.TimerCallback(OnTimer), null, TimeoutMillis, -1);
+			_timer = new System.Threading.Timer(new System.Threading.TimerCallback(OnTimer), null, TimeoutMillis, System.Threading.Timeout.Infinite);
 
 		}
 		public int TimeoutMillis
@@ -79,7 +79,7 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
 			if (ec == null)
 				return;
 
-			_eventManager.Unsubscribe(new EventDelegate(OnCommandCompleted), typeof(CommandCompletedEvent), (IPublisher) ec.Command);
+			_eventManager.Unsubscribe(new EventDelegate(OnCommandCompleted), typeof(CommandCompletedEvent), ec.Command);
 			
 			bool allDone;
 			lock (_commandsToResults)

@@ -39,12 +39,12 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
                 }
                 else
                 {
-                    string newFileName = Path.Combine(dirName, DYNAMIC_PROMPT_EXAMPLE_FILE);
+                    string exampleFileName = Path.Combine(dirName, DYNAMIC_PROMPT_EXAMPLE_FILE);
                     // The example is written only when missing, so edits to it are kept; it is
                     // never read back.
-                    if (!File.Exists(newFileName))
+                    if (!File.Exists(exampleFileName))
                     {
-                        File.WriteAllText(newFileName, Resources.Default_Prompts);
+                        File.WriteAllText(exampleFileName, Resources.Default_Prompts);
                     }
                     return new JobDataInputInfo[0];
                 }

@@ -159,10 +159,7 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
 			return result;
 		}
 
-		/// <summary>
-		/// The caller passes the job name here, not the job ID.
-		/// </summary>
-		private string GetITF(string jobid, IResourceRepository repository, string templateName)
+		private string GetITF(string jobName, IResourceRepository repository, string templateName)
 		{
 			string result = null;
 			try
@@ -171,7 +168,7 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
 				byte[] resultData = repository.LookUp(ResourceType.Template, templateName);
 				string repositoryPath = GARMETEC.NGC.Interfaces.Utilities.IO.Path.MakeRepositoryPath(repository.Name);
 				result = GARMETEC.NGW.Services.General.XmlUtils.GetXml(resultData);
-				result = GARMETEC.Service.Api.Utilities.ConnectivityClient.Service.JobDataManager.ResolveImageData(repositoryPath, jobid, result, logger);
+				result = GARMETEC.Service.Api.Utilities.ConnectivityClient.Service.JobDataManager.ResolveImageData(repositoryPath, jobName, result, logger);
 			}
 			catch (System.Exception)
 			{

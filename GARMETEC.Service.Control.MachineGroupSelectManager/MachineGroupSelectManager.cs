@@ -125,9 +125,9 @@ namespace GARMETEC.Service.Control.MachineGroupSelectManager
             get
             {
                 GroupSelectInfo[] groups =  GetInfo();
-                Hashtable c = new Hashtable();
-                c.Add(SETTINGS_PROPERTY, groups);
-                return c;
+                Hashtable configuration = new Hashtable();
+                configuration.Add(SETTINGS_PROPERTY, groups);
+                return configuration;
             }
 
             // Configures the GroupSelectInfo from the Hashtables expected values

@@ -18,7 +18,7 @@ namespace GARMETEC.NGW.Driver.Utilities.Comms
 		public CLIPacketReader(IPacketFactory factory)
 		{
 			_packetFactory = factory;
-			_delimiter = new byte[]{(byte)13}; // CR
+			_delimiter = new byte[]{13}; // CR
 		}
 		/// <summary>
 		/// Initializes the packet writing with a custom delimiter (defaults to CR);

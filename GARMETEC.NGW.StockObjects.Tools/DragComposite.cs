@@ -29,8 +29,8 @@ namespace GARMETEC.NGW.StockObjects.Tools
 			foreach ( Object o in m_shapes )
 			{
 				// Add accepts only DragFixedShape, so this cast holds.
-				DragFixedShape obj	= (DragFixedShape) o;
-				obj.Draw( ptDiff );
+				DragFixedShape shape	= (DragFixedShape) o;
+				shape.Draw( ptDiff );
 			}
 		}
 

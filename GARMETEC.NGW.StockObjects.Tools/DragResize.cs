@@ -66,43 +66,43 @@ namespace GARMETEC.NGW.StockObjects.Tools
 
 			// calc initial drag rect.  Point indicates top left, size
 			//  determines the opposite corner.
-			Point pt		= m_bounds.Location;
-			// pt is the top-left corner and ptNE the corner at Location + Size.
-			Point ptNE	= new Point( pt.X + m_bounds.Size.Width, pt.Y + m_bounds.Size.Height);
+			Point ptNW		= m_bounds.Location;
+			// ptNW is the top-left corner and ptSE the corner at Location + Size.
+			Point ptSE	= new Point( ptNW.X + m_bounds.Size.Width, ptNW.Y + m_bounds.Size.Height);
 
 			// Each flagged edge moves by the drag delta, and only that coordinate is snapped.
-			// Bounds (100,100,50,40) with E and a drag of (12,5) give ptNE (162,140): X moved and
+			// Bounds (100,100,50,40) with E and a drag of (12,5) give ptSE (162,140): X moved and
 			// snapped, Y kept because S is not set. Flags combine, so N|W moves both top and left.
 			if ( (m_flags & ResizePoints.N) == ResizePoints.N )
 			{
-				pt.Y	+=	delta.Height;
-				Point ptBounds	= ApplyConstraints( pt );
-				pt.Y			= ptBounds.Y;
+				ptNW.Y	+=	delta.Height;
+				Point ptBounds	= ApplyConstraints( ptNW );
+				ptNW.Y			= ptBounds.Y;
 			}
 
 			if ( (m_flags & ResizePoints.S) == ResizePoints.S )
 			{
-				ptNE.Y	+=		delta.Height;
-				Point ptBounds	= ApplyConstraints( ptNE );
-				ptNE.Y			= ptBounds.Y;
+				ptSE.Y	+=		delta.Height;
+				Point ptBounds	= ApplyConstraints( ptSE );
+				ptSE.Y			= ptBounds.Y;
 			}
 
 			if ( (m_flags & ResizePoints.W) == ResizePoints.W )
 			{
-				pt.X	+=	delta.Width;
-				Point ptBounds	= ApplyConstraints( pt );
-				pt.X			= ptBounds.X;
+				ptNW.X	+=	delta.Width;
+				Point ptBounds	= ApplyConstraints( ptNW );
+				ptNW.X			= ptBounds.X;
 			}
 
 			if ( (m_flags & ResizePoints.E) == ResizePoints.E )
 			{
-				ptNE.X	+=		delta.Width;
-				Point ptBounds	= ApplyConstraints( ptNE );
-				ptNE.X			= ptBounds.X;
+				ptSE.X	+=		delta.Width;
+				Point ptBounds	= ApplyConstraints( ptSE );
+				ptSE.X			= ptBounds.X;
 			}
 
-			initial	= pt;
-			current	= ptNE;
+			initial	= ptNW;
+			current	= ptSE;
 		}
 
 		private IDragShape m_shape;

@@ -116,9 +116,9 @@ namespace GARMETEC.NGW.StockObjects.Tools
         {
             // The drag area arrives in screen coordinates, not the client coordinates used by the
             // hit tests.
-            Rectangle hr = ViewUnitConverter.ScreenToHimetric (View, dragArea);
+            Rectangle areaHimetric = ViewUnitConverter.ScreenToHimetric (View, dragArea);
 
-            View.Select (hr, SelectOperations.New);
+            View.Select (areaHimetric, SelectOperations.New);
             View.Control.Focus();
         }
 

@@ -93,7 +93,7 @@ namespace GARMETEC.NGW.StockObjects.Tools.SelectOrMove.States
 
     internal class WaitingToMove : UserInputState
     {
-        private DateTime tm;
+        private DateTime m_startTime;
         private Point m_startPos = Point.Empty;
 
         public WaitingToMove (IContext c)
@@ -105,7 +105,7 @@ namespace GARMETEC.NGW.StockObjects.Tools.SelectOrMove.States
         {
             // Client coordinates, to match e.X and e.Y in OnMouseMove.
             m_startPos = Control.PointToClient(Cursor.Position);
-            tm = DateTime.Now;
+            m_startTime = DateTime.Now;
             base.OnEnter();
         }
 
@@ -117,7 +117,7 @@ namespace GARMETEC.NGW.StockObjects.Tools.SelectOrMove.States
 				// The move starts only after 200 ms and a change in cursor position, so a quick
 				// click or jitter does not drag. In read-only views movement never leaves this
 				// state.
-				if ((DateTime.Now - tm).TotalMilliseconds > 200)
+				if ((DateTime.Now - m_startTime).TotalMilliseconds > 200)
 				{
 					//  Determine if the cursor has moved since we got on.
 					if ((m_startPos.X != e.X) || (m_startPos.Y != e.Y))

@@ -197,7 +197,7 @@ namespace GARMETEC.NGW.Services.Settings
             {
                 CheckOpen();
 
-                XmlElement	docElement	= (XmlElement)m_document.DocumentElement;
+                XmlElement	docElement	= m_document.DocumentElement;
                 XmlNode		node		= docElement.SelectSingleNode(xpath);
 
                 if (node == null)
@@ -236,7 +236,7 @@ namespace GARMETEC.NGW.Services.Settings
             {
                 CheckOpen();
 
-                XmlElement	docElement	= (XmlElement)m_document.DocumentElement;
+                XmlElement	docElement	= m_document.DocumentElement;
                 XmlNode		node		= docElement.SelectSingleNode(xpath);
 
                 if (node == null)
@@ -291,7 +291,7 @@ namespace GARMETEC.NGW.Services.Settings
                 XmlNode objectNode = m_document.ImportNode(xmlDoc.DocumentElement, true);
                 RemoveNonContent(objectNode);
 
-                XmlElement docElement = (XmlElement)m_document.DocumentElement;
+                XmlElement docElement = m_document.DocumentElement;
                 XmlNode valueNode = docElement.SelectSingleNode(xpath);
 
                 if (valueNode == null)
@@ -393,7 +393,7 @@ namespace GARMETEC.NGW.Services.Settings
             {
                 if (_log.IsErrorEnabled)
                     _log.ErrorFormat("Problem creating value node. Root node of '{0}' does not match '{1}' for xpath '{2}'", current.Name, categories[0], xpath);
-                throw new ApplicationException("Root node of settings file does not match the XPATH expression : " + (string)categories[0]);
+                throw new ApplicationException("Root node of settings file does not match the XPATH expression : " + categories[0]);
             }
 
             // first element should now be root
@@ -478,7 +478,7 @@ namespace GARMETEC.NGW.Services.Settings
             {
                 CheckOpen();
 
-                XmlElement docElement = (XmlElement)m_document.DocumentElement;
+                XmlElement docElement = m_document.DocumentElement;
                 XmlNode node = docElement.SelectSingleNode(xpath);
 
                 if (node == null)

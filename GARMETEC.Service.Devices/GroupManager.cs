@@ -161,11 +161,11 @@ namespace GARMETEC.Service.Devices
         {
             get
             {
-                IGroup[] devices = null;
+                IGroup[] groups = null;
                 lock (_groupList)
-                    devices = _groupList.ToArray(typeof(IGroup)) as IGroup[];
+                    groups = _groupList.ToArray(typeof(IGroup)) as IGroup[];
 
-                return devices;
+                return groups;
             }
         }
 
@@ -177,7 +177,7 @@ namespace GARMETEC.Service.Devices
             // Names must be unique. The check is exact and case-sensitive. The check and the add
             // hold the list lock together, so two groups of one name cannot both be added (the
             // Created event is only queued meanwhile).
-            IGroup device;
+            IGroup group;
             lock (_groupList)
             {
                 if (LookUp(description) != null)
@@ -186,14 +186,14 @@ namespace GARMETEC.Service.Devices
                         "Error_Name_InUse",
                         description);
 
-                device = new Group(
+                group = new Group(
                                     description,
                                     Guid.NewGuid(),
                                     base.Context);
 
-                AddGroup(device);
+                AddGroup(group);
             }
-            return device;
+            return group;
         }
 
         /// <summary>

@@ -82,13 +82,13 @@ namespace GARMETEC.Service.Devices
             if(nce.Hint != NetworkChangedEvent.ChangeHint.Removed)
                 return;
 
-            bool ret;
+            bool isMember;
             // Membership is checked under the list lock, and Remove is called after the lock is
             // released.
             lock(_nodeList)
-                ret = _nodeList.Contains(nce.Node);
+                isMember = _nodeList.Contains(nce.Node);
 
-            if(ret)
+            if(isMember)
                 Remove(nce.Node);
         }
         #endregion

@@ -30,20 +30,20 @@ namespace GARMETEC.Service.Devices
 			#region IComparer Members
 			int IComparer.Compare(object x, object y)
 			{
-				NodeInfo info = x as NodeInfo;
-				NodeInfo info2 = y as NodeInfo;
-				if (info == null)
+				NodeInfo xInfo = x as NodeInfo;
+				NodeInfo yInfo = y as NodeInfo;
+				if (xInfo == null)
 				{
-					if (info2 != null)
+					if (yInfo != null)
 						return Int32.MinValue; // null is always first
 					return 0; // they're both null
 				}
 
-				// if we're here, info is not null
-				if (info2 == null)
+				// if we're here, xInfo is not null
+				if (yInfo == null)
 					return 1;
 
-				return String.CompareOrdinal(info.ConnectionURI, info2.ConnectionURI);
+				return String.CompareOrdinal(xInfo.ConnectionURI, yInfo.ConnectionURI);
 			}
 			#endregion
 

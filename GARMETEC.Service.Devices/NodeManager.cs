@@ -53,7 +53,7 @@ namespace GARMETEC.Service.Devices
 		/// <summary>
 		/// A timeout of -1 makes ReaderWriterLock wait indefinitely rather than time out.
 		/// </summary>
-		private const int DEADLOCK_TIMEOUT = -1;
+		private const int DEADLOCK_TIMEOUT = Timeout.Infinite;
 
 		private const string POLLING_STRATEGY_KEY = "PollingStrategy";
 		private const string SETTINGS_PROPERTY = "Nodes";

@@ -248,9 +248,9 @@ namespace GARMETEC.Service.Devices
 
 		private static CommandTargetsOnQueue GetCommandTargetsForQueue(CommandQueue cq, Hashtable commandTargetQueueTable)
 		{
-			object obj = commandTargetQueueTable[cq.ID];
-			if (obj != null)
-				return ((CommandTargetsOnQueue)obj);
+			object existing = commandTargetQueueTable[cq.ID];
+			if (existing != null)
+				return ((CommandTargetsOnQueue)existing);
 
 			CommandTargetsOnQueue ct = new CommandTargetsOnQueue(cq);
 			commandTargetQueueTable[cq.ID] = ct;
@@ -262,8 +262,8 @@ namespace GARMETEC.Service.Devices
 			if (node == null)
 				return false;
 
-			object obj = node.Verbs.Get("Poll");
-			if (obj == null)
+			object pollVerb = node.Verbs.Get("Poll");
+			if (pollVerb == null)
 				return false;
 			else
 				return true;

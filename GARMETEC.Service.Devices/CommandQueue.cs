@@ -427,7 +427,7 @@ namespace GARMETEC.Service.Devices
         {
             lock (this)
             {
-                ICommandExecute cmd = args.Command; ;
+                ICommandExecute cmd = args.Command;
                 CmdStatus status = args.Status;
                 object result = args.Result;
 

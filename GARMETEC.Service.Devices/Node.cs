@@ -911,10 +911,9 @@ namespace GARMETEC.Service.Devices
         Driver.Connection.Opened += new EventHandler(OnConnectionOpened);
         Driver.Connection.Removed += new EventHandler(OnConnectionRemoved);
         Driver.Connection.Open();
-        Node destinationNode = this;
-        CommandQueue newQueue = destinationNode.Commands;
+        CommandQueue newQueue = Commands;
         if (newQueue != null && originalSourceCommandQueue != null)
-          originalSourceCommandQueue.MovePendingCommands(newQueue, destinationNode);
+          originalSourceCommandQueue.MovePendingCommands(newQueue, this);
       }
     }
 

@@ -841,10 +841,10 @@ namespace GARMETEC.Service.Devices
       ((IConnectionBuilder)ConnectionManager.Instance).Remove(deviceConUri);
     }
 
-    private void SetConnection(IConnection newConnection, bool Publish, EventHandler completed)
+    private void SetConnection(IConnection newConnection, bool publish, EventHandler completed)
     {
       IEventPublisher eventPublisher = Context.Events;
-      SetConnectionCommand command = new SetConnectionCommand(this, newConnection, Publish, eventPublisher);
+      SetConnectionCommand command = new SetConnectionCommand(this, newConnection, publish, eventPublisher);
       // The completion handler is attached before submission, so a command that finishes quickly
       // still reports.
       if (completed != null)

@@ -64,7 +64,7 @@ namespace GARMETEC.Service.Devices
         /// </summary>
         public int GetMinPollTime(IID target)
         {
-            int minPollTime = DefaultPollTimeout;
+            int minPollTime = DefaultMinPollTime;
 
             if (_properties != null)
             {
@@ -134,7 +134,7 @@ namespace GARMETEC.Service.Devices
 
         #endregion
 
-        private int DefaultPollTimeout
+        private int DefaultMinPollTime
         {
             get
             {

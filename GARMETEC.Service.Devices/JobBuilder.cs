@@ -24,13 +24,13 @@ namespace GARMETEC.Service.Devices
 		/// <summary>
 		/// Never throws. Any failure is added to errLog, and an empty string is returned.
 		/// </summary>
-		private static string GetITF(string jobID, string iTFName, IResourceRepository repository, IErrorLog errLog)
+		private static string GetITF(string jobID, string itfName, IResourceRepository repository, IErrorLog errLog)
 		{
 			try
 			{
 				// get ITF
-				byte[] itfData = repository.LookUp(ResourceType.Template, iTFName);
-				string dsXMLGUID = XmlUtils.GetXml(itfData);
+				byte[] itfData = repository.LookUp(ResourceType.Template, itfName);
+				string itfXml = XmlUtils.GetXml(itfData);
 				
 				// the ITF might have some directories in it , make changed too that
 				string repositoryPath  = GARMETEC.NGC.Interfaces.Utilities.IO.Path.MakeRepositoryPath(repository.Name);
@@ -38,11 +38,11 @@ namespace GARMETEC.Service.Devices
 				// The repository path is passed so that data references inside the template
 				// resolve relative to this repository.
 				return ConnectivityClient.Service.JobDataManager.ResolveImageData
-					(repositoryPath, jobID, dsXMLGUID, errLog);
+					(repositoryPath, jobID, itfXml, errLog);
 			}
 			catch (ResourceLookUpException)
 			{
-				errLog.Add(CmdMsg.Error(RemotableResourceManager.Instance, "Error_Respository_Resource_Missing", iTFName, repository.Name));
+				errLog.Add(CmdMsg.Error(RemotableResourceManager.Instance, "Error_Respository_Resource_Missing", itfName, repository.Name));
 				return string.Empty;
 			}
 			catch

@@ -841,10 +841,10 @@ namespace GARMETEC.Service.Devices
       ((IConnectionBuilder)ConnectionManager.Instance).Remove(deviceConUri);
     }
 
-    private void SetConnection(IConnection newConnection, bool Publish, EventHandler completed)
+    private void SetConnection(IConnection newConnection, bool publish, EventHandler completed)
     {
       IEventPublisher eventPublisher = Context.Events;
-      SetConnectionCommand command = new SetConnectionCommand(this, newConnection, Publish, eventPublisher);
+      SetConnectionCommand command = new SetConnectionCommand(this, newConnection, publish, eventPublisher);
       // The completion handler is attached before submission, so a command that finishes quickly
       // still reports.
       if (completed != null)
@@ -911,10 +911,9 @@ namespace GARMETEC.Service.Devices
         Driver.Connection.Opened += new EventHandler(OnConnectionOpened);
         Driver.Connection.Removed += new EventHandler(OnConnectionRemoved);
         Driver.Connection.Open();
-        Node destinationNode = this;
-        CommandQueue newQueue = destinationNode.Commands;
+        CommandQueue newQueue = Commands;
         if (newQueue != null && originalSourceCommandQueue != null)
-          originalSourceCommandQueue.MovePendingCommands(newQueue, destinationNode);
+          originalSourceCommandQueue.MovePendingCommands(newQueue, this);
       }
     }
 

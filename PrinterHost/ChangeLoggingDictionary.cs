@@ -9,12 +9,12 @@ namespace PrinterHost
     /// </summary>
     internal abstract class ChangeLoggingDictionary
     {
-        private PlugInConfig2 _props = new PlugInConfig2();
+        private PropertyDictionary _props = new PropertyDictionary();
         private List<Change> _changes = new List<Change>();
 
         public ChangeLoggingDictionary()
         {
-            _props.Changed += new System.EventHandler<PropertyChangedEventArgs2>(_props_Changed);
+            _props.Changed += new System.EventHandler<PropertyValueChangedEventArgs>(_props_Changed);
 
         }
 
@@ -22,7 +22,7 @@ namespace PrinterHost
         {
             if (values != null) SetState(values);
 
-            _props.Changed += new System.EventHandler<PropertyChangedEventArgs2>(_props_Changed);
+            _props.Changed += new System.EventHandler<PropertyValueChangedEventArgs>(_props_Changed);
 
         }
 
@@ -96,7 +96,7 @@ namespace PrinterHost
             _changes.Add(new Change(ChangeType.Publish, null));
         }
 
-        private void _props_Changed(object sender, PropertyChangedEventArgs2 e)
+        private void _props_Changed(object sender, PropertyValueChangedEventArgs e)
         {
             if (e.ChangeType == ChangeType.AddedOrModified && !AreDifferent(e.OldValue, e.NewValue))
             {

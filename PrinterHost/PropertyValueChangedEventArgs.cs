@@ -7,12 +7,12 @@ namespace PrinterHost
     /// Event data for a change of a property value.
     /// </summary>
     [Serializable()]
-    public class PropertyChangedEventArgs2 : PropertyChangedEventArgs
+    public class PropertyValueChangedEventArgs : PropertyChangedEventArgs
     {
         public readonly object NewValue;
         public readonly object OldValue;
         public readonly ChangeType ChangeType;
-        public PropertyChangedEventArgs2(string propertyName, ChangeType type, object oldValue, object newValue)
+        public PropertyValueChangedEventArgs(string propertyName, ChangeType type, object oldValue, object newValue)
             : base(propertyName)
         {
             ChangeType = type;

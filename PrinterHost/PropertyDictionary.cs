@@ -8,13 +8,13 @@ namespace PrinterHost
     /// <summary>
     /// Implementation of IPropertyBagEx
     /// </summary>
-    public sealed class PlugInConfig2 : IDictionary, IDisposable
+    public sealed class PropertyDictionary : IDictionary, IDisposable
     {
         #region Private Members
         internal Dictionary<string, object> _dictionary = new Dictionary<string, object>();
         internal ReaderWriterLock _lock = new ReaderWriterLock();
         internal ulong _version = 0;
-        private EventHandler<PropertyChangedEventArgs2> _changedList;
+        private EventHandler<PropertyValueChangedEventArgs> _changedList;
         private object _eventLock = new object();
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace PrinterHost
 
             // Internal Notes: Pull the event outside the lock.  That way any callbacks into the h/w layer
             // don't cause a dead lock.
-            OnChanged(new PropertyChangedEventArgs2(name, ChangeType.AddedOrModified, oldValue, value));
+            OnChanged(new PropertyValueChangedEventArgs(name, ChangeType.AddedOrModified, oldValue, value));
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace PrinterHost
 
             // Internal Notes: Pull the event outside the lock.  That way any callbacks into the h/w layer
             // don't cause a dead lock.
-            OnChanged(new PropertyChangedEventArgs2(name, ChangeType.Deleted, oldValue, null));
+            OnChanged(new PropertyValueChangedEventArgs(name, ChangeType.Deleted, oldValue, null));
         }
 
 
@@ -168,7 +168,7 @@ namespace PrinterHost
             // But we would only copy the ptr.
             foreach (KeyValuePair<string, object> kv in cloned)
             {
-                OnChanged(new PropertyChangedEventArgs2(kv.Key, ChangeType.Deleted, kv.Value, null));
+                OnChanged(new PropertyValueChangedEventArgs(kv.Key, ChangeType.Deleted, kv.Value, null));
             }
         }
 
@@ -217,7 +217,7 @@ namespace PrinterHost
         /// <summary>
         /// Events that fires when the value of the property changes.
         /// </summary>
-        public event EventHandler<PropertyChangedEventArgs2> Changed
+        public event EventHandler<PropertyValueChangedEventArgs> Changed
         {
             add
             {
@@ -247,9 +247,9 @@ namespace PrinterHost
         #endregion
 
         #region Fire Events
-        private void OnChanged(PropertyChangedEventArgs2 e)
+        private void OnChanged(PropertyValueChangedEventArgs e)
         {
-            EventHandler<PropertyChangedEventArgs2> evList;
+            EventHandler<PropertyValueChangedEventArgs> evList;
             lock (_eventLock)
                 evList = _changedList;
             if (evList != null)
@@ -509,9 +509,9 @@ namespace PrinterHost
         private class DWEnumerator : IDictionaryEnumerator, ICloneable
         {
             private readonly ulong _initCount;
-            private readonly PlugInConfig2 _config;
+            private readonly PropertyDictionary _config;
             private readonly IEnumerator<KeyValuePair<string, object>> _enumerator;
-            public DWEnumerator(PlugInConfig2 config, IEnumerator<KeyValuePair<string, object>> enumerator)
+            public DWEnumerator(PropertyDictionary config, IEnumerator<KeyValuePair<string, object>> enumerator)
             {
                 _initCount = config._version;
                 _config = config;
@@ -611,7 +611,7 @@ namespace PrinterHost
 
         class CollectionEnumerator : IEnumerator, ICloneable
         {
-            public CollectionEnumerator(PlugInConfig2 config, IEnumerator enumerator)
+            public CollectionEnumerator(PropertyDictionary config, IEnumerator enumerator)
             {
                 _initCount = config._version;
                 _config = config;
@@ -673,13 +673,13 @@ namespace PrinterHost
 
             #endregion
               private readonly ulong _initCount;
-              private readonly PlugInConfig2 _config;
+              private readonly PropertyDictionary _config;
               private readonly IEnumerator _enumerator;
         }
 
         private class  DictionaryCollection<T> : ICollection
         {
-            public DictionaryCollection(PlugInConfig2 config, ICollection<T> collection)
+            public DictionaryCollection(PropertyDictionary config, ICollection<T> collection)
             {
                 _config = config;
                 _version = _config._version;
@@ -762,7 +762,7 @@ namespace PrinterHost
 
             #endregion
             private readonly ulong _version;
-            private readonly PlugInConfig2 _config;
+            private readonly PropertyDictionary _config;
             private readonly ICollection<T> _collection;
         }
 

@@ -305,7 +305,7 @@ namespace PrinterHost
             _lock.AcquireReaderLock(Timeout.Infinite);
             try
             {
-                return new DWEnumerator(this, new Dictionary<string, object>(_dictionary).GetEnumerator());
+                return new DictionaryEnumerator(this, new Dictionary<string, object>(_dictionary).GetEnumerator());
             }
             finally
             {
@@ -506,12 +506,12 @@ namespace PrinterHost
        
 
         #region Enumerator Classes
-        private class DWEnumerator : IDictionaryEnumerator, ICloneable
+        private class DictionaryEnumerator : IDictionaryEnumerator, ICloneable
         {
             private readonly ulong _initCount;
             private readonly PropertyDictionary _config;
             private readonly IEnumerator<KeyValuePair<string, object>> _enumerator;
-            public DWEnumerator(PropertyDictionary config, IEnumerator<KeyValuePair<string, object>> enumerator)
+            public DictionaryEnumerator(PropertyDictionary config, IEnumerator<KeyValuePair<string, object>> enumerator)
             {
                 _initCount = config._version;
                 _config = config;
@@ -602,7 +602,7 @@ namespace PrinterHost
                 }
 
                 IEnumerator<KeyValuePair<string, object>> enumerator = (IEnumerator<KeyValuePair<string, object>>)ic.Clone();
-                return new DWEnumerator(_config, enumerator);
+                return new DictionaryEnumerator(_config, enumerator);
             }
 
             #endregion

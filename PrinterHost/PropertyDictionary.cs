@@ -508,12 +508,12 @@ namespace PrinterHost
         #region Enumerator Classes
         private class DictionaryEnumerator : IDictionaryEnumerator, ICloneable
         {
-            private readonly ulong _initCount;
+            private readonly ulong _version;
             private readonly PropertyDictionary _config;
             private readonly IEnumerator<KeyValuePair<string, object>> _enumerator;
             public DictionaryEnumerator(PropertyDictionary config, IEnumerator<KeyValuePair<string, object>> enumerator)
             {
-                _initCount = config._version;
+                _version = config._version;
                 _config = config;
                 _enumerator = enumerator;
             }
@@ -529,7 +529,7 @@ namespace PrinterHost
 
             public bool MoveNext()
             {
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified during MoveNext.");
                 }
@@ -539,7 +539,7 @@ namespace PrinterHost
 
             public void Reset()
             {
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified during Reset.");
                 }
@@ -551,7 +551,7 @@ namespace PrinterHost
             {
                 get
                 {
-                    if (_initCount != _config._version)
+                    if (_version != _config._version)
                     {
                         throw new InvalidOperationException("Collection was modified during Entry.");
                     }
@@ -565,7 +565,7 @@ namespace PrinterHost
             {
                 get
                 {
-                    if (_initCount != _config._version)
+                    if (_version != _config._version)
                     {
                         throw new InvalidOperationException("Collection was modified during Key.");
                     }
@@ -578,7 +578,7 @@ namespace PrinterHost
             {
                 get
                 {
-                    if (_initCount != _config._version)
+                    if (_version != _config._version)
                     {
                         throw new InvalidOperationException("Collection was modified during Value.");
                     }
@@ -596,7 +596,7 @@ namespace PrinterHost
                     throw new InvalidOperationException("Sorry, We didn't actually implement this clone method");
                 }
 
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified.");
                 }
@@ -613,7 +613,7 @@ namespace PrinterHost
         {
             public CollectionEnumerator(PropertyDictionary config, IEnumerator enumerator)
             {
-                _initCount = config._version;
+                _version = config._version;
                 _config = config;
                 _enumerator = enumerator;
             }
@@ -624,7 +624,7 @@ namespace PrinterHost
             {
                 get
                 {
-                    if (_initCount != _config._version)
+                    if (_version != _config._version)
                     {
                         throw new InvalidOperationException("Collection was modified during Current.");
                     }
@@ -635,7 +635,7 @@ namespace PrinterHost
 
             public bool MoveNext()
             {
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified during MoveNext.");
                 }
@@ -645,7 +645,7 @@ namespace PrinterHost
 
             public void Reset()
             {
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified during Reset.");
                 }
@@ -662,7 +662,7 @@ namespace PrinterHost
                     throw new InvalidOperationException("Sorry, We didn't actually implement this clone method");
                 }
 
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified.");
                 }
@@ -672,7 +672,7 @@ namespace PrinterHost
             }
 
             #endregion
-              private readonly ulong _initCount;
+              private readonly ulong _version;
               private readonly PropertyDictionary _config;
               private readonly IEnumerator _enumerator;
         }
@@ -698,12 +698,12 @@ namespace PrinterHost
                         throw new InvalidOperationException("Collection was modified");
                     }
 
-                    T[] keys = new T[_config._dictionary.Count];
-                    _collection.CopyTo(keys, 0);
+                    T[] items = new T[_config._dictionary.Count];
+                    _collection.CopyTo(items, 0);
 
-                    for (int i = 0; i < keys.Length; i++)
+                    for (int i = 0; i < items.Length; i++)
                     {
-                        array.SetValue(keys[i], i + index);
+                        array.SetValue(items[i], i + index);
                     }
                 }
                 finally

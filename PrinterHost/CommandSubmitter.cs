@@ -45,8 +45,6 @@ namespace PrinterHost
 
             using (System.Threading.ManualResetEvent mre = new System.Threading.ManualResetEvent(false))
             {
-                ICommandExecute command = cex;
-
                 System.EventHandler<GARMETEC.Service.Devices.Interfaces.CommandCompleteEventArgs> completeHandler = delegate(object cmd, CommandCompleteEventArgs cce)
                 {
                     result = cce;
@@ -55,7 +53,7 @@ namespace PrinterHost
 
                 // Subscribed before Perform, so a completion raised inside Perform itself is not
                 // missed.
-                command.Complete += completeHandler;
+                cex.Complete += completeHandler;
                 cex.Perform();
                 mre.WaitOne();
             }

@@ -155,9 +155,9 @@ namespace PrinterHost
         {
             try
             {
-                Process driverHost = Process.GetProcessById(parentPid);
-                driverHost.EnableRaisingEvents = true;
-                driverHost.Exited += p_Exited;
+                Process parent = Process.GetProcessById(parentPid);
+                parent.EnableRaisingEvents = true;
+                parent.Exited += p_Exited;
             }
             catch (ArgumentException ae) // working prcess cannot be accessed
             {

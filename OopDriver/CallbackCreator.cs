@@ -51,10 +51,10 @@ namespace OopDriver
 	        
             Guid id = Guid.NewGuid();
 
-	        OutstandingOperation opType = new OutstandingOperation(handler, compl, p);
+	        OutstandingOperation operation = new OutstandingOperation(handler, compl, p);
 	        lock (_outstandingCallbacks)
 	        {
-	            _outstandingCallbacks.Add(id, opType);
+	            _outstandingCallbacks.Add(id, operation);
 	        }
 
 	        Callback c = new Callback(id, _instance);
@@ -88,10 +88,10 @@ namespace OopDriver
             DriverResult failed = new DriverResult();
             failed.State.SystemProperties = failed.State.PropertyBag = failed.State.Configuration = new Change[0];
             failed.Status = Result.Fail;
-            foreach (OutstandingOperation opType in terminated)
+            foreach (OutstandingOperation operation in terminated)
             {
-                opType.Handler(failed);
-                opType.Compl.SignalComplete(CmdStatus.Failed(), null);
+                operation.Handler(failed);
+                operation.Compl.SignalComplete(CmdStatus.Failed(), null);
             }
         }
 
@@ -104,10 +104,10 @@ namespace OopDriver
 		{
 			Guid id = (Guid)state;
 
-		    OutstandingOperation opType;
+		    OutstandingOperation operation;
             lock (_outstandingCallbacks)
 		    {
-                if (!_outstandingCallbacks.TryGetValue(id, out opType))
+                if (!_outstandingCallbacks.TryGetValue(id, out operation))
 		        {
 		            // event must have timed out, so simply ignore the callback
                     return;
@@ -115,28 +115,28 @@ namespace OopDriver
                 _outstandingCallbacks.Remove(id);
 		    }
 
-		    opType.Handler(result);
+		    operation.Handler(result);
 
             CmdStatus status = (result.Status == Result.OK) ? CmdStatus.OK() : CmdStatus.Failed();
 
-            opType.Compl.SignalComplete(status, result.CmdResultObject);
+            operation.Compl.SignalComplete(status, result.CmdResultObject);
 		}
 
         public void Progress(int percentage, string message, Object state)
         {
             Guid id = (Guid)state;
-            OutstandingOperation opType;
+            OutstandingOperation operation;
 
             lock (_outstandingCallbacks)
             {
-                if (!_outstandingCallbacks.TryGetValue(id, out opType))
+                if (!_outstandingCallbacks.TryGetValue(id, out operation))
                 {
                     // event must have timed out, so simply ignore the callback
                     return;
                 }
             }
 
-            opType.Compl.SignalProgress(percentage, message);
+            operation.Compl.SignalProgress(percentage, message);
         }
     }
 }

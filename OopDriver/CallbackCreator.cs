@@ -27,13 +27,13 @@ namespace OopDriver
 	    private class OutstandingOperation
 	    {
             public readonly DriverResultHandler Handler;
-            public readonly IOperationCompletion Compl;
+            public readonly IOperationCompletion Completion;
             public readonly Process Process;
 
-	        public OutstandingOperation(DriverResultHandler handler, IOperationCompletion compl, Process process)
+	        public OutstandingOperation(DriverResultHandler handler, IOperationCompletion completion, Process process)
 	        {
 	            Handler = handler;
-	            Compl = compl;
+	            Completion = completion;
 	            Process = process;
 	        }
 	    }
@@ -42,7 +42,7 @@ namespace OopDriver
 
 	    
 
-        public static Callback RegisterHandler(Process p, DriverResultHandler handler, IOperationCompletion compl)
+        public static Callback RegisterHandler(Process p, DriverResultHandler handler, IOperationCompletion completion)
 	    {
 	        if (p == null)
 	        {
@@ -51,7 +51,7 @@ namespace OopDriver
 	        
             Guid id = Guid.NewGuid();
 
-	        OutstandingOperation operation = new OutstandingOperation(handler, compl, p);
+	        OutstandingOperation operation = new OutstandingOperation(handler, completion, p);
 	        lock (_outstandingCallbacks)
 	        {
 	            _outstandingCallbacks.Add(id, operation);
@@ -91,7 +91,7 @@ namespace OopDriver
             foreach (OutstandingOperation operation in terminated)
             {
                 operation.Handler(failed);
-                operation.Compl.SignalComplete(CmdStatus.Failed(), null);
+                operation.Completion.SignalComplete(CmdStatus.Failed(), null);
             }
         }
 
@@ -119,7 +119,7 @@ namespace OopDriver
 
             CmdStatus status = (result.Status == Result.OK) ? CmdStatus.OK() : CmdStatus.Failed();
 
-            operation.Compl.SignalComplete(status, result.CmdResultObject);
+            operation.Completion.SignalComplete(status, result.CmdResultObject);
 		}
 
         public void Progress(int percentage, string message, Object state)
@@ -136,7 +136,7 @@ namespace OopDriver
                 }
             }
 
-            operation.Compl.SignalProgress(percentage, message);
+            operation.Completion.SignalProgress(percentage, message);
         }
     }
 }

@@ -221,12 +221,12 @@ namespace OopDriver
             var systemProperties = (ISystemProperties)systemContainer.GetService("SystemProperties");
             // Only Add and Remove are applied here; other change types are ignored. A removal is
             // keyed by NewValue.Key.
-            foreach (var u in after.SystemProperties)
+            foreach (var change in after.SystemProperties)
             {
-                if (u.ChangeType == PrinterHost.ChangeType.Add)
-                    systemProperties[u.NewValue.Key] = u.NewValue.Value;
-                else if (u.ChangeType == PrinterHost.ChangeType.Remove)
-                    systemProperties.Delete(u.NewValue.Key);
+                if (change.ChangeType == PrinterHost.ChangeType.Add)
+                    systemProperties[change.NewValue.Key] = change.NewValue.Value;
+                else if (change.ChangeType == PrinterHost.ChangeType.Remove)
+                    systemProperties.Delete(change.NewValue.Key);
             }
         }
 
@@ -234,15 +234,15 @@ namespace OopDriver
         {
             // Begin and end markers travel inside the change list and are forwarded in sequence,
             // so update grouping follows the host's order.
-            foreach (var u in after.PropertyBag)
+            foreach (var change in after.PropertyBag)
             {
-                if (u.ChangeType == PrinterHost.ChangeType.Add)
-                    _propertyBag[u.NewValue.Key] = u.NewValue.Value;
-                else if (u.ChangeType == PrinterHost.ChangeType.Remove)
-                    _propertyBag.Remove(u.NewValue.Key);
-                else if (u.ChangeType == PrinterHost.ChangeType.EndPropertyBagUpdate)
+                if (change.ChangeType == PrinterHost.ChangeType.Add)
+                    _propertyBag[change.NewValue.Key] = change.NewValue.Value;
+                else if (change.ChangeType == PrinterHost.ChangeType.Remove)
+                    _propertyBag.Remove(change.NewValue.Key);
+                else if (change.ChangeType == PrinterHost.ChangeType.EndPropertyBagUpdate)
                     _propertyBag.CompletedUpdate();
-                else if (u.ChangeType == PrinterHost.ChangeType.BeginPropertyBagUpdate)
+                else if (change.ChangeType == PrinterHost.ChangeType.BeginPropertyBagUpdate)
                     _propertyBag.BeginUpdate();
             }
         }

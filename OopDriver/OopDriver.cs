@@ -290,8 +290,8 @@ namespace OopDriver
         private void ReportDriverError()
         {
             string message = string.Format("The driver hosting process for node '{0}' terminated abnormally. The host process will be restarted", _callback.Name);
-            IErrorReportService cs = (IErrorReportService)_callback.GetService(typeof(IErrorReportService));
-            cs.Report(new CmdMsg(CmdMsgType.Warning, message) );
+            IErrorReportService errorReport = (IErrorReportService)_callback.GetService(typeof(IErrorReportService));
+            errorReport.Report(new CmdMsg(CmdMsgType.Warning, message) );
 
         }
     }

@@ -40,13 +40,13 @@ namespace OopDriver
             _uri = uri;
             // These handlers are attached here, before Init, so exits and reconnects are seen from
             // the first host call onward.
-            _pm.ProcessExited += _process_Exited;
+            _pm.ProcessExited += _pm_ProcessExited;
             _pm.Connected += _pm_Connected;
         }
         public void Dispose()
         {
             // This is set first so that a host exit during shutdown is not reported as abnormal
-            // (see _process_Exited).
+            // (see _pm_ProcessExited).
             _disposed = true;
             ProcessAndClient<PrinterHost.IDriverHostService> host;
             // Without a token, no driver was registered in the host, so there is nothing to
@@ -83,7 +83,7 @@ namespace OopDriver
             return list.ToArray();
         }
 
-        private void _process_Exited(object sender, ProcessExitEventArgs e)
+        private void _pm_ProcessExited(object sender, ProcessExitEventArgs e)
         {
             // Termination bookkeeping runs on every exit. The warning is raised only while this
             // driver is not disposed.

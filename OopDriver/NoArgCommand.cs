@@ -37,11 +37,11 @@ namespace OopDriver
 			}
 		}
 
-		protected virtual void OnProgress(CommandProgressEventArgs ccea)
+		protected virtual void OnProgress(CommandProgressEventArgs cpea)
 		{
 			if (Progress!=null)
 			{
-				Progress( this, ccea );
+				Progress( this, cpea );
 			}
 		}
 

@@ -40,13 +40,13 @@ namespace OopDriver
             _uri = uri;
             // These handlers are attached here, before Init, so exits and reconnects are seen from
             // the first host call onward.
-            _pm.ProcessExited += _process_Exited;
+            _pm.ProcessExited += _pm_ProcessExited;
             _pm.Connected += _pm_Connected;
         }
         public void Dispose()
         {
             // This is set first so that a host exit during shutdown is not reported as abnormal
-            // (see _process_Exited).
+            // (see _pm_ProcessExited).
             _disposed = true;
             ProcessAndClient<PrinterHost.IDriverHostService> host;
             // Without a token, no driver was registered in the host, so there is nothing to
@@ -83,7 +83,7 @@ namespace OopDriver
             return list.ToArray();
         }
 
-        private void _process_Exited(object sender, ProcessExitEventArgs e)
+        private void _pm_ProcessExited(object sender, ProcessExitEventArgs e)
         {
             // Termination bookkeeping runs on every exit. The warning is raised only while this
             // driver is not disposed.
@@ -221,12 +221,12 @@ namespace OopDriver
             var systemProperties = (ISystemProperties)systemContainer.GetService("SystemProperties");
             // Only Add and Remove are applied here; other change types are ignored. A removal is
             // keyed by NewValue.Key.
-            foreach (var u in after.SystemProperties)
+            foreach (var change in after.SystemProperties)
             {
-                if (u.ChangeType == PrinterHost.ChangeType.Add)
-                    systemProperties[u.NewValue.Key] = u.NewValue.Value;
-                else if (u.ChangeType == PrinterHost.ChangeType.Remove)
-                    systemProperties.Delete(u.NewValue.Key);
+                if (change.ChangeType == PrinterHost.ChangeType.Add)
+                    systemProperties[change.NewValue.Key] = change.NewValue.Value;
+                else if (change.ChangeType == PrinterHost.ChangeType.Remove)
+                    systemProperties.Delete(change.NewValue.Key);
             }
         }
 
@@ -234,15 +234,15 @@ namespace OopDriver
         {
             // Begin and end markers travel inside the change list and are forwarded in sequence,
             // so update grouping follows the host's order.
-            foreach (var u in after.PropertyBag)
+            foreach (var change in after.PropertyBag)
             {
-                if (u.ChangeType == PrinterHost.ChangeType.Add)
-                    _propertyBag[u.NewValue.Key] = u.NewValue.Value;
-                else if (u.ChangeType == PrinterHost.ChangeType.Remove)
-                    _propertyBag.Remove(u.NewValue.Key);
-                else if (u.ChangeType == PrinterHost.ChangeType.EndPropertyBagUpdate)
+                if (change.ChangeType == PrinterHost.ChangeType.Add)
+                    _propertyBag[change.NewValue.Key] = change.NewValue.Value;
+                else if (change.ChangeType == PrinterHost.ChangeType.Remove)
+                    _propertyBag.Remove(change.NewValue.Key);
+                else if (change.ChangeType == PrinterHost.ChangeType.EndPropertyBagUpdate)
                     _propertyBag.CompletedUpdate();
-                else if (u.ChangeType == PrinterHost.ChangeType.BeginPropertyBagUpdate)
+                else if (change.ChangeType == PrinterHost.ChangeType.BeginPropertyBagUpdate)
                     _propertyBag.BeginUpdate();
             }
         }
@@ -290,8 +290,8 @@ namespace OopDriver
         private void ReportDriverError()
         {
             string message = string.Format("The driver hosting process for node '{0}' terminated abnormally. The host process will be restarted", _callback.Name);
-            IErrorReportService cs = (IErrorReportService)_callback.GetService(typeof(IErrorReportService));
-            cs.Report(new CmdMsg(CmdMsgType.Warning, message) );
+            IErrorReportService errorReport = (IErrorReportService)_callback.GetService(typeof(IErrorReportService));
+            errorReport.Report(new CmdMsg(CmdMsgType.Warning, message) );
 
         }
     }

@@ -8,13 +8,13 @@ namespace PrinterHost
     /// <summary>
     /// Implementation of IPropertyBagEx
     /// </summary>
-    public sealed class PlugInConfig2 : IDictionary, IDisposable
+    public sealed class PropertyDictionary : IDictionary, IDisposable
     {
         #region Private Members
         internal Dictionary<string, object> _dictionary = new Dictionary<string, object>();
         internal ReaderWriterLock _lock = new ReaderWriterLock();
         internal ulong _version = 0;
-        private EventHandler<PropertyChangedEventArgs2> _changedList;
+        private EventHandler<PropertyValueChangedEventArgs> _changedList;
         private object _eventLock = new object();
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace PrinterHost
 
             // Internal Notes: Pull the event outside the lock.  That way any callbacks into the h/w layer
             // don't cause a dead lock.
-            OnChanged(new PropertyChangedEventArgs2(name, ChangeType.AddedOrModified, oldValue, value));
+            OnChanged(new PropertyValueChangedEventArgs(name, ChangeType.AddedOrModified, oldValue, value));
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace PrinterHost
 
             // Internal Notes: Pull the event outside the lock.  That way any callbacks into the h/w layer
             // don't cause a dead lock.
-            OnChanged(new PropertyChangedEventArgs2(name, ChangeType.Deleted, oldValue, null));
+            OnChanged(new PropertyValueChangedEventArgs(name, ChangeType.Deleted, oldValue, null));
         }
 
 
@@ -168,7 +168,7 @@ namespace PrinterHost
             // But we would only copy the ptr.
             foreach (KeyValuePair<string, object> kv in cloned)
             {
-                OnChanged(new PropertyChangedEventArgs2(kv.Key, ChangeType.Deleted, kv.Value, null));
+                OnChanged(new PropertyValueChangedEventArgs(kv.Key, ChangeType.Deleted, kv.Value, null));
             }
         }
 
@@ -217,7 +217,7 @@ namespace PrinterHost
         /// <summary>
         /// Events that fires when the value of the property changes.
         /// </summary>
-        public event EventHandler<PropertyChangedEventArgs2> Changed
+        public event EventHandler<PropertyValueChangedEventArgs> Changed
         {
             add
             {
@@ -247,9 +247,9 @@ namespace PrinterHost
         #endregion
 
         #region Fire Events
-        private void OnChanged(PropertyChangedEventArgs2 e)
+        private void OnChanged(PropertyValueChangedEventArgs e)
         {
-            EventHandler<PropertyChangedEventArgs2> evList;
+            EventHandler<PropertyValueChangedEventArgs> evList;
             lock (_eventLock)
                 evList = _changedList;
             if (evList != null)
@@ -305,7 +305,7 @@ namespace PrinterHost
             _lock.AcquireReaderLock(Timeout.Infinite);
             try
             {
-                return new DWEnumerator(this, new Dictionary<string, object>(_dictionary).GetEnumerator());
+                return new DictionaryEnumerator(this, new Dictionary<string, object>(_dictionary).GetEnumerator());
             }
             finally
             {
@@ -506,14 +506,14 @@ namespace PrinterHost
        
 
         #region Enumerator Classes
-        private class DWEnumerator : IDictionaryEnumerator, ICloneable
+        private class DictionaryEnumerator : IDictionaryEnumerator, ICloneable
         {
-            private readonly ulong _initCount;
-            private readonly PlugInConfig2 _config;
+            private readonly ulong _version;
+            private readonly PropertyDictionary _config;
             private readonly IEnumerator<KeyValuePair<string, object>> _enumerator;
-            public DWEnumerator(PlugInConfig2 config, IEnumerator<KeyValuePair<string, object>> enumerator)
+            public DictionaryEnumerator(PropertyDictionary config, IEnumerator<KeyValuePair<string, object>> enumerator)
             {
-                _initCount = config._version;
+                _version = config._version;
                 _config = config;
                 _enumerator = enumerator;
             }
@@ -529,7 +529,7 @@ namespace PrinterHost
 
             public bool MoveNext()
             {
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified during MoveNext.");
                 }
@@ -539,7 +539,7 @@ namespace PrinterHost
 
             public void Reset()
             {
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified during Reset.");
                 }
@@ -551,7 +551,7 @@ namespace PrinterHost
             {
                 get
                 {
-                    if (_initCount != _config._version)
+                    if (_version != _config._version)
                     {
                         throw new InvalidOperationException("Collection was modified during Entry.");
                     }
@@ -565,7 +565,7 @@ namespace PrinterHost
             {
                 get
                 {
-                    if (_initCount != _config._version)
+                    if (_version != _config._version)
                     {
                         throw new InvalidOperationException("Collection was modified during Key.");
                     }
@@ -578,7 +578,7 @@ namespace PrinterHost
             {
                 get
                 {
-                    if (_initCount != _config._version)
+                    if (_version != _config._version)
                     {
                         throw new InvalidOperationException("Collection was modified during Value.");
                     }
@@ -596,13 +596,13 @@ namespace PrinterHost
                     throw new InvalidOperationException("Sorry, We didn't actually implement this clone method");
                 }
 
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified.");
                 }
 
                 IEnumerator<KeyValuePair<string, object>> enumerator = (IEnumerator<KeyValuePair<string, object>>)ic.Clone();
-                return new DWEnumerator(_config, enumerator);
+                return new DictionaryEnumerator(_config, enumerator);
             }
 
             #endregion
@@ -611,9 +611,9 @@ namespace PrinterHost
 
         class CollectionEnumerator : IEnumerator, ICloneable
         {
-            public CollectionEnumerator(PlugInConfig2 config, IEnumerator enumerator)
+            public CollectionEnumerator(PropertyDictionary config, IEnumerator enumerator)
             {
-                _initCount = config._version;
+                _version = config._version;
                 _config = config;
                 _enumerator = enumerator;
             }
@@ -624,7 +624,7 @@ namespace PrinterHost
             {
                 get
                 {
-                    if (_initCount != _config._version)
+                    if (_version != _config._version)
                     {
                         throw new InvalidOperationException("Collection was modified during Current.");
                     }
@@ -635,7 +635,7 @@ namespace PrinterHost
 
             public bool MoveNext()
             {
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified during MoveNext.");
                 }
@@ -645,7 +645,7 @@ namespace PrinterHost
 
             public void Reset()
             {
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified during Reset.");
                 }
@@ -662,7 +662,7 @@ namespace PrinterHost
                     throw new InvalidOperationException("Sorry, We didn't actually implement this clone method");
                 }
 
-                if (_initCount != _config._version)
+                if (_version != _config._version)
                 {
                     throw new InvalidOperationException("Collection was modified.");
                 }
@@ -672,14 +672,14 @@ namespace PrinterHost
             }
 
             #endregion
-              private readonly ulong _initCount;
-              private readonly PlugInConfig2 _config;
+              private readonly ulong _version;
+              private readonly PropertyDictionary _config;
               private readonly IEnumerator _enumerator;
         }
 
         private class  DictionaryCollection<T> : ICollection
         {
-            public DictionaryCollection(PlugInConfig2 config, ICollection<T> collection)
+            public DictionaryCollection(PropertyDictionary config, ICollection<T> collection)
             {
                 _config = config;
                 _version = _config._version;
@@ -698,12 +698,12 @@ namespace PrinterHost
                         throw new InvalidOperationException("Collection was modified");
                     }
 
-                    T[] keys = new T[_config._dictionary.Count];
-                    _collection.CopyTo(keys, 0);
+                    T[] items = new T[_config._dictionary.Count];
+                    _collection.CopyTo(items, 0);
 
-                    for (int i = 0; i < keys.Length; i++)
+                    for (int i = 0; i < items.Length; i++)
                     {
-                        array.SetValue(keys[i], i + index);
+                        array.SetValue(items[i], i + index);
                     }
                 }
                 finally
@@ -762,7 +762,7 @@ namespace PrinterHost
 
             #endregion
             private readonly ulong _version;
-            private readonly PlugInConfig2 _config;
+            private readonly PropertyDictionary _config;
             private readonly ICollection<T> _collection;
         }
 

@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The backup server (007) as the service program runs it: bin/ServiceHost.exe in its own process
+	/// The backup server (GARMETEC.Service.Core.BackupAndRestore) as the service program runs it: bin/ServiceHost.exe in its own process
 	/// (the server keeps its port until the process ends), driven on its console and over TLS.
 	/// </summary>
 	public class BackupTests : IDisposable

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>The editing tools (006) over an editable view, their state machines, and Netira (008).</summary>
+	/// <summary>The editing tools (GARMETEC.NGW.StockObjects.Tools) over an editable view, their state machines, and Netira.</summary>
 	public class DesignPackageTests : IDisposable
 	{
 		readonly Form _form = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(0, 0), ClientSize = new Size(400, 300) };

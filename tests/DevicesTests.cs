@@ -19,7 +19,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The Devices service (012) inside the service program stand-in, driven by its console commands,
+	/// The Devices service (GARMETEC.Service.Devices) inside the service program stand-in, driven by its console commands,
 	/// with printer simulators on free loopback ports.
 	/// </summary>
 	public class DevicesTests : IDisposable

@@ -17,7 +17,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Machine group select (011) in the service program stand-in: printers P1, P2, P3 in group Line1, a job
+	/// Machine group select (GARMETEC.Service.Control.MachineGroupSelectManager) in the service program stand-in: printers P1, P2, P3 in group Line1, a job
 	/// source giving P1 and P2 the job J1 from repository Main; P1's operator asks for jobs.
 	/// </summary>
 	public class MachineGroupSelectTests : IDisposable

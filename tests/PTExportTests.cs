@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// PTExport.exe (014) run as a user runs it, against a service program host serving on a free port.
+	/// PTExport.exe run as a user runs it, against a service program host serving on a free port.
 	/// File names are relative: PTExport reads an argument starting with '/' as an option.
 	/// </summary>
 	public class PTExportTests : IDisposable

@@ -1,4 +1,4 @@
-// Part of the service program stand-in: console commands that drive the Devices service (012)
+// Part of the service program stand-in: console commands that drive the Devices service (GARMETEC.Service.Devices)
 // through its public interfaces ("Node Manager" in the system service container), as a client of the
 // service program would: add, list, show, rename and remove devices, run their verbs, list models.
 using System;

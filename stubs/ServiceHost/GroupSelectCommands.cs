@@ -1,5 +1,5 @@
 // Part of the service program stand-in: adds the job sources, job data manager and storage location
-// (JobServices.cs) to the host, and console commands for machine-triggered group select (011): turn it
+// (JobServices.cs) to the host, and console commands for machine-triggered group select (GARMETEC.Service.Control.MachineGroupSelectManager): turn it
 // on or off for a group, list the job sources, and let a device's printer ask for a job.
 using System;
 using System.Collections.Generic;

@@ -93,7 +93,7 @@ namespace ServiceHost
 			if (steps.Length == 0)
 				throw new IndexOutOfRangeException();
 			// the creator's Create(EventHandler) is the one that reports completion; it is internal to
-			// 012 (its "client side" version), so the stand-in program reaches it by reflection
+			// GARMETEC.Service.Devices (its "client side" version), so the stand-in program reaches it by reflection
 			object creator = _services.GetService("Connection Transaction Creator");
 			ManualResetEvent done = new ManualResetEvent(false);
 			IConnectionTransaction transaction = (IConnectionTransaction)creator.GetType().GetMethod("Create",

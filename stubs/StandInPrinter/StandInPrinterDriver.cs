@@ -1,6 +1,6 @@
 // Stand-in for a real printer's device-driver plug-in (not to be had): the driver factory
 // "StandInPrinter" (model "Model1") and its driver, which talks to the printer simulator
-// (PrinterSimulator.cs) through folder 004's Processor and CLIPacketReader. Its verbs: Init and Poll
+// (PrinterSimulator.cs) through GARMETEC.NGW.Driver.Utilities.Comms' Processor and CLIPacketReader. Its verbs: Init and Poll
 // (the status and current job into the node's properties "Status" and "CurrentJob"), SelectJob and
 // SelectMultipleJobs (the jobs by name; the printer then reports them as its current job).
 // Run out of process (PrinterHost), where the node's connection is not handed on, the driver opens

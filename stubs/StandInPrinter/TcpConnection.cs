@@ -1,5 +1,5 @@
 // Stand-in for the product's TCP connection plug-in (not in this fragment): the connection that
-// ConnectionManager (012) creates for a connection URI "Tcp:<host>:<port>". Open connects in the
+// ConnectionManager (GARMETEC.Service.Devices) creates for a connection URI "Tcp:<host>:<port>". Open connects in the
 // background and keeps reconnecting while the line is down; each (re)connection raises Opened.
 // A line of its own, so Root is the connection itself; disposing it raises Removed.
 using System;
